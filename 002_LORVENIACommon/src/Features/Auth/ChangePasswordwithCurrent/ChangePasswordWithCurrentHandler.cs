@@ -1,0 +1,41 @@
+using LORVENIA.Common.Exceptions;
+using LORVENIA.Common.ErrorHandling;
+using LORVENIA.Common.ErrorHandling.StationsError;
+using LORVENIA.Common.Features.Auth.Models;
+using LORVENIA.Common.Repositories.Interfaces;
+using LORVENIA.Common.Services.Password;
+using MediatR;
+
+namespace LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent
+{
+    public class ChangePasswordWithCurrentHandler : IRequestHandler<ChangePasswordWithCurrentRequest, GenericCommandResult>
+    {
+        private readonly IPasswordService _passwordService;
+        private readonly IUserRepository _userRepository;
+
+        public ChangePasswordWithCurrentHandler(IPasswordService passwordService, IUserRepository userRepository)
+        {
+            _passwordService = passwordService;
+            _userRepository = userRepository;
+        }
+
+        public async Task<GenericCommandResult> Handle(ChangePasswordWithCurrentRequest request, CancellationToken cancellationToken)
+        {
+            var user = await _userRepository.GetByUsernameAsync(request.Username, cancellationToken);
+            if (user == null)
+            {
+                throw ErrorExtensions.Throw<NotFoundException>(ErrorRegistry.Common.User.NotFound);
+            }
+
+            if (!await _passwordService.ValidatePassword(request.CurrentPassword, cancellationToken))
+            {
+                throw ErrorExtensions.Throw<ForbiddenException>(ErrorRegistry.Common.System.ValidationError, "Неверный текущий пароль");
+            }
+
+            user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(request.NewPassword);
+            _passwordService.SavePasswordHash(user.PasswordHash);
+
+            return GenericCommandResult.Ok();
+        }
+    }
+}

@@ -1,0 +1,28 @@
+namespace LORVENIA.Bll.Features.Exams.UploadExam;
+
+/// <summary>
+/// Статус загрузки XML
+/// </summary>
+public enum UploadExamXmlStatus
+{
+    Success,
+    ExamAlreadyExists,
+    InvalidFileName,
+    UnreadableFile,
+    InvalidXmlFormat,
+    Failed
+}
+
+/// <summary>
+/// Результат обработки XML с ИС-9
+/// </summary>
+public class UploadExamXmlResult
+{
+    public UploadExamXmlStatus Status { get; set; }
+    public string? FileName { get; set; }
+    /// <summary>
+    /// Filled in only for ExamAlreadyExists, to show which exam already exists.
+    /// </summary>
+    public DateTime? ExamDate { get; set; }
+    public int? Ppe { get; set; }
+}
