@@ -28,6 +28,9 @@ public class Is9DbContext : DbContext
     public DbSet<ExamVariant> ExamVariants { get; set; } = null!;
     public DbSet<Criteria> Criterias { get; set; } = null!;
     public DbSet<ParticipantAudio> ParticipantsAudio { get; set; } = null!;
+    public DbSet<DeviceInfo> DeviceInfos { get; set; } = null!;
+    public DbSet<StreamingRecording> StreamingRecordings { get; set; } = null!;
+    public DbSet<ParticipantStreamingSlice> ParticipantStreamingSlices { get; set; } = null!;
     
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

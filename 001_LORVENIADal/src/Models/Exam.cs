@@ -26,4 +26,11 @@ public class Exam
 
     public ICollection<Participant> Participants { get; set; } = new List<Participant>();
     public ICollection<ExamVariant> Variants { get; set; } = new List<ExamVariant>();
+
+    /// <summary>
+    /// Set when the exam's recording ends; the stream recording is converted to OGG after that.
+    /// </summary>
+    public DateTime? EndDateTime { get; set; }
+    public bool IsStreamRecordingConverted { get; set; }
+    public ICollection<TechPreparationCheck> Checks { get; set; } = new List<TechPreparationCheck>();
 }

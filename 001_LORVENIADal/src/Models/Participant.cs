@@ -49,4 +49,12 @@ public class Participant
     /// </summary>
     public bool IsManualAudioUploaded {get;set;}
     public string? ManualAudioFileName {get;set;}
+
+    public bool HasAudio { get; set; }
+    public ParticipantStatus? Status { get; set; }
+    public bool IsAudioReplaced { get; set; }
+    public DateTime? AnswerStartedAt { get; set; }
+    public DateTime? AnswerFinishedAt { get; set; }
+    public int? AnswerLength { get; set; }
+    public DateTime? AnswerExportedAt { get; set; }
 }

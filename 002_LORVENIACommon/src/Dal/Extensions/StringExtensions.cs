@@ -30,7 +30,7 @@ public static class StringExtensions
         return sb.Length > 0 ? sb.ToString() : "dev";
     }
     
-    public static string BuildFio(string surname, string name, string middleName)
+    public static string BuildFio(this string surname, string name, string middleName)
     {
         // Blank parts are skipped, so ("A", "", "C") gives "A C" with no doubled space.
         return string.Join(" ", new[] { surname, name, middleName }.Where(s => !string.IsNullOrWhiteSpace(s)));

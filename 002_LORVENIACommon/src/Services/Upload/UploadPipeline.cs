@@ -1,7 +1,6 @@
 using LORVENIA.Common.Dto;
 using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.ErrorHandling.StationsError;
-using LORVENIA.Common.ErrorHandling.StationsError.ErrorDefinitions;
 using LORVENIA.Common.Exceptions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ModelBinding;

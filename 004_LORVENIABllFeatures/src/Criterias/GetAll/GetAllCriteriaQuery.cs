@@ -33,7 +33,7 @@ public class GetAllCriteriaQueryHandler(
     public async Task<List<CriteriaDto>> Handle(GetAllCriteriaQuery request,
         CancellationToken cancellationToken)
     {
-        var criteria = new List<Criteria>();
+        var criteria = new List<LORVENIA.Dal.Models.Criteria>();
 
         try
         {

@@ -1,7 +1,5 @@
 using LORVENIA.Bll.Features.Criterias.GetCriteriaFile.Models;
-using LORVENIA.Common.ErrorHandling.StationsError.ErrorRegistry.Expertise;
 using LORVENIA.Common.Exceptions;
-using LORVENIA.Common.Extensions;
 using LORVENIA.Common.Services.Paths;
 using MediatR;
 using Microsoft.Extensions.Logging;
@@ -61,7 +59,7 @@ public sealed class GetCriteriaFileHandler(
 
                 // This is thrown inside the try, so it is caught by the BaseCustomException clause
                 // and rethrown unchanged.
-                throw ErrorExtensions.Throw<NotFoundException>(Criteria.PdfNotFound);
+                throw ErrorExtensions.Throw<NotFoundException>(StationsError.ErrorRegistry.Expertise.Criteria.PdfNotFound);
             }
 
             // FileMode.Create overwrites any existing file with the same name, so repeated exports

@@ -3,7 +3,6 @@ using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Dal;
 using LORVENIA.Dal.Models;
-using LORVENIA.Dal.Xml.Contracts;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,19 +1,6 @@
 namespace LORVENIA.Bll.Features.Exams.UploadExam;
 
 /// <summary>
-/// Статус загрузки XML
-/// </summary>
-public enum UploadExamXmlStatus
-{
-    Success,
-    ExamAlreadyExists,
-    InvalidFileName,
-    UnreadableFile,
-    InvalidXmlFormat,
-    Failed
-}
-
-/// <summary>
 /// Результат обработки XML с ИС-9
 /// </summary>
 public class UploadExamXmlResult

@@ -38,7 +38,7 @@ public class GetParticipantsByExamIdHandler : IRequestHandler<GetParticipantsByE
                                                    IsOvz = p.IsOvz,
                                                    AuditoriumNumber = p.Auditory.ToString(),
                                                    HasAudio = p.HasAudio,
-                                                   Status = p.Status,
+                                                   Status = (int?)p.Status,
                                                    IsAudioReplaced = p.IsAudioReplaced
                                                })
                                .ToListAsync(cancellationToken);

@@ -219,10 +219,10 @@ public sealed class ReassignTwoParticipantsAudioHandler(
 
         return new ReassignTwoParticipantsAudioResult(
             request.ExamId,
-            UpdatedCount: updatedCount,
+            AssignedCount: updatedCount,
             ClearedCount: clearedCount,
-            MissingSources: [.. missingSources.Distinct()],
-            ParticipantsState: postStates
+            MissingSourceParticipants: [.. missingSources.Distinct()],
+            FinalStates: postStates
         );
 
         // Marks audio present whatever the snapshot's own HasAudio value was.
@@ -258,6 +258,6 @@ public sealed class ReassignTwoParticipantsAudioHandler(
         public double? AnswerLength { get; set; }
         public DateTime? AnswerExportedAt { get; set; }
         public string? Class { get; set; }
-        public int? Auditory { get; set; }
+        public string? Auditory { get; set; }
     }
 }

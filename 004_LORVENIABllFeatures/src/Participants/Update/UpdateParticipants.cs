@@ -59,7 +59,7 @@ namespace LORVENIA.Bll.Features.Participants.Update
                     // Status clears the stored value.
                     p.IsOvz = kv.IsOvz;
                     p.Class = kv.Class;
-                    p.Auditory = kv.Auditory;
+                    p.Auditory = kv.Auditory?.ToString();
                     // The int is cast to the enum without a range check.
                     p.Status = kv.Status.HasValue
                         ? (LORVENIA.Dal.Enums.ParticipantStatus?)kv.Status.Value

@@ -7,10 +7,10 @@ public interface IProcessRunner
     /// <summary>
     /// Запускает процесс и возвращает (process, waitTaskReaderFor stdout/stderr).
     /// </summary>
-    (Process process, Task reader) StartTool(string exe, string args, string tag);
+    (Process ffmpeg, Task reader) StartTool(string exe, string args, string tag);
 
     /// <summary>
     /// Синхронный запуск процесса с ожиданием и захватом вывода.
     /// </summary>
-    (int ExitCode, string StdOut, string StdErr) RunTool(string exe, string args);
+    (int ExitCode, string Stdout, string Stderr) RunTool(string exe, string args);
 }

@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class BadRequestException(string message) : BaseCustomException(message);

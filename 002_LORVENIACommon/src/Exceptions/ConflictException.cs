@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class ConflictException(string message) : BaseCustomException(message);

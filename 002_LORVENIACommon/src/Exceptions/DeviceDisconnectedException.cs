@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class DeviceDisconnectedException(string message) : BaseCustomException(message);

@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class ForbiddenException(string message) : BaseCustomException(message);

@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class NotFoundException(string message) : BaseCustomException(message);

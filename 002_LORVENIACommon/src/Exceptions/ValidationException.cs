@@ -1,0 +1,3 @@
+namespace LORVENIA.Common.Exceptions;
+
+public class ValidationException(string message) : BaseCustomException(message);
