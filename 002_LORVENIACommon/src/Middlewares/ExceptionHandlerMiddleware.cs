@@ -54,7 +54,7 @@ public class ExceptionHandlerMiddleware
             traceId = traceId
         };
         
-        await context.Response.WriteAsJsonAsync(problemDetails);
+        await context.Response.WriteAsJsonAsync(problemDetails, options: null, contentType: "application/problem+json");
     }
 
     private static int GetStatusCode(Exception exception) => exception switch
