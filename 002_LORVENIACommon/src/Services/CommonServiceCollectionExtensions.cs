@@ -1,5 +1,7 @@
+using LORVENIA.Common.Services.Audio;
 using LORVENIA.Common.Services.Password;
 using LORVENIA.Common.Services.Paths;
+using LORVENIA.Common.Services.Recording.ToolLocator;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LORVENIA.Common.Services;
@@ -14,6 +16,8 @@ public static class CommonServiceCollectionExtensions
         services.Configure<PathOptions>(o => o.ApplicationName = applicationName);
         services.AddSingleton<IPathService, DefaultPathService>();
         services.AddScoped<IPasswordService, PasswordService>();
+        services.AddSingleton<IToolLocator, ToolLocator>();
+        services.AddSingleton<IAudioPeaksComputer, AudioPeaksComputer>();
         return services;
     }
 }

@@ -100,7 +100,7 @@ public class UploadExpertisePackageHandler
                 examExternalId: xml.Exam.Id, // внешний Id экзамена
                 expertId: xml.Expert.Id,
                 ppe: xml.Exam.Ppe, // <-- важно: участвует в ключе
-                ct: cancellationToken
+                cancellationToken: cancellationToken
             );
 
             // Duplicates are keyed by external exam id, expert id and PPE. The same exam with

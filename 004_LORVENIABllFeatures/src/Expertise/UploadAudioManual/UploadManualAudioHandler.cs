@@ -148,11 +148,11 @@ public sealed class UploadManualAudioHandler : IRequestHandler<UploadManualAudio
             // b) Загружаем записи участника (ручную и авто)
             var activeAudios = await _context.Set<ParticipantAudio>()
                 .Where(a => a.ParticipantId == participant.Id
-                            && (a.Kind == ParticipantAudioKind.Automatic || a.Kind == ParticipantAudioKind.Manual))
+                            && (a.Kind == ParticipantAudioKind.OriginalTranscode || a.Kind == ParticipantAudioKind.Manual))
                 .ToListAsync(ct);
 
             // Деактивируем авто
-            var auto = activeAudios.FirstOrDefault(a => a.Kind == ParticipantAudioKind.Automatic);
+            var auto = activeAudios.FirstOrDefault(a => a.Kind == ParticipantAudioKind.OriginalTranscode);
             // Only the first automatic record is deactivated. Any further automatic records keep
             // their state.
             if (auto != null)

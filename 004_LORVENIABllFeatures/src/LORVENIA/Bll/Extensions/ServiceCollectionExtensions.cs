@@ -1,3 +1,4 @@
+using LORVENIA.Bll.Services.Audio;
 using LORVENIA.Bll.Services.Seeding;
 using LORVENIA.Common.Services;
 using MediatR;
@@ -29,6 +30,7 @@ public static class ServiceCollectionExtensions {
 
         // Scoped, so startup must resolve it inside a created scope.
         services.AddScoped<ISeedingService, SeedingService>();
+        services.AddScoped<IParticipantAudioPeaksService, ParticipantAudioPeaksService>();
 
         return services;
     }

@@ -1,4 +1,3 @@
-using LORVENIA.Bll.Events.Audio;
 using LORVENIA.Common.Services.Audio;
 using LORVENIA.Dal;
 using LORVENIA.Dal.Enums;
@@ -194,10 +193,10 @@ namespace LORVENIA.Bll.Services.Audio
             // Processed counts the candidates sent to compute, which is Updated plus Failed once
             // every batch has completed.
             return new PeaksBuildSummary(
-                Processed: candidates.Count,
+                TotalCandidates: candidates.Count,
                 Updated: updated,
-                Skipped: skippedAlreadyProcessed,
-                SkippedNotOnDisk: skippedNotOnDisk,
+                SkippedAlreadyUpToDate: skippedAlreadyProcessed,
+                SkippedNotFound: skippedNotOnDisk,
                 Failed: failed);
         }
 
@@ -342,6 +341,22 @@ namespace LORVENIA.Bll.Services.Audio
             int PeaksSamples,
             double DurationSec,
             long FileSizeBytes);
+
+        /// <summary>
+        /// Recomputes and saves the peaks of one audio row from its file in the package folder.
+        /// </summary>
+        public async Task BuildPeaksForParticipantAudioAsync(Guid participantAudioId, string packageFolder, CancellationToken ct)
+        {
+            var audio = await _db.Set<ParticipantAudio>().FirstAsync(a => a.Id == participantAudioId, ct);
+            var peaks = _peaksComputer.Compute(Path.Combine(packageFolder, audio.RelativePath), DefaultSamples);
+
+            audio.PeaksBlob = peaks.PeaksBlob;
+            audio.PeaksSamples = peaks.PeaksSamples;
+            audio.DurationSec = peaks.DurationSec;
+            audio.FileSizeBytes = peaks.FileSizeBytes;
+            audio.PeaksUpdatedAtUtc = DateTime.UtcNow;
+            await _db.SaveChangesAsync(ct);
+        }
 
         /// <summary>
         /// This method goes straight to the computer and saves nothing.

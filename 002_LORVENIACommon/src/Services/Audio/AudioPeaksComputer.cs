@@ -1,0 +1,65 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using LORVENIA.Common.ErrorHandling;
+using LORVENIA.Common.Exceptions;
+using LORVENIA.Common.Services.Recording.ToolLocator;
+using LORVENIA.Common.ErrorHandling.StationsError;
+
+namespace LORVENIA.Common.Services.Audio;
+
+/// <summary>
+/// Decodes the file with ffmpeg to mono s16le and keeps the loudest sample of each bucket, scaled
+/// to 0..65535 and stored as a little-endian UInt16.
+/// </summary>
+public sealed class AudioPeaksComputer(IToolLocator toolLocator) : IAudioPeaksComputer
+{
+    private const int DecodeSampleRate = 8000;
+
+    public AudioPeaksComputeResult Compute(string fullPath, int samples = 2000)
+        => ComputeWithDurationAsync(fullPath, samples, null, CancellationToken.None).GetAwaiter().GetResult();
+
+    public async Task<AudioPeaksComputeResult> ComputeWithDurationAsync(string fullPath, int samples, int? durationSec, CancellationToken ct)
+    {
+        var psi = new ProcessStartInfo
+        {
+            FileName = toolLocator.ResolveFfmpegPath(),
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        };
+        foreach (var arg in new[] { "-hide_banner", "-nostdin", "-loglevel", "error", "-i", fullPath, "-vn", "-ac", "1", "-ar", DecodeSampleRate.ToString(), "-f", "s16le", "pipe:1" })
+            psi.ArgumentList.Add(arg);
+
+        using var proc = Process.Start(psi) ?? throw ErrorRegistry.Common.Audio.PeaksDecodeError.Throw<ConflictException>();
+        using var pcm = new MemoryStream();
+        var errTask = proc.StandardError.ReadToEndAsync(ct);
+        await proc.StandardOutput.BaseStream.CopyToAsync(pcm, ct);
+        await errTask;
+        await proc.WaitForExitAsync(ct);
+        if (proc.ExitCode != 0)
+            throw ErrorRegistry.Common.Audio.PeaksDecodeError.Throw<ConflictException>();
+
+        var total = (int)(pcm.Length / 2);
+        if (total == 0 || samples <= 0)
+            throw ErrorRegistry.Common.Audio.PeaksNoSamples.Throw<ConflictException>();
+
+        var duration = durationSec ?? (double)total / DecodeSampleRate;
+        if (duration <= 0)
+            throw ErrorRegistry.Common.Audio.PeaksDurationInvalid.Throw<ConflictException>();
+
+        var data = pcm.GetBuffer().AsSpan(0, total * 2);
+        var blob = new byte[samples * 2];
+        for (var i = 0; i < samples; i++)
+        {
+            var from = (int)((long)i * total / samples);
+            var to = Math.Max(from + 1, (int)((long)(i + 1) * total / samples));
+            var peak = 0;
+            for (var s = from; s < to && s < total; s++)
+                peak = Math.Max(peak, Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(data.Slice(s * 2, 2))));
+            BinaryPrimitives.WriteUInt16LittleEndian(blob.AsSpan(i * 2, 2), (ushort)Math.Min(65535, peak * 2));
+        }
+
+        return new AudioPeaksComputeResult(blob, samples, duration, new FileInfo(fullPath).Length);
+    }
+}

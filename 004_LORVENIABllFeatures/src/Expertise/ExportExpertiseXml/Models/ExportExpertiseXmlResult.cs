@@ -1,0 +1,13 @@
+namespace LORVENIA.Bll.Features.Expertise.ExportExpertiseXml.Models;
+
+public sealed class ExportExpertiseXmlResult
+{
+    public string? FilePath { get; set; }
+    public string? FileName { get; set; }
+    public List<string> Errors { get; set; } = new();
+
+    /// <summary>
+    /// Success needs both no errors and a written path.
+    /// </summary>
+    public bool IsSuccess => Errors.Count == 0 && !string.IsNullOrEmpty(FilePath);
+}
