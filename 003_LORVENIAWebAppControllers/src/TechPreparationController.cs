@@ -1,4 +1,5 @@
 using LORVENIA.Bll.Features.TechPreparation;
+using LORVENIA.Bll.Services.RecordingStream;
 using LORVENIA.Common.Services.Paths;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;

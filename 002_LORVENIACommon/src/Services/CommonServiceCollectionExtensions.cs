@@ -1,6 +1,10 @@
 using LORVENIA.Common.Services.Audio;
 using LORVENIA.Common.Services.Password;
 using LORVENIA.Common.Services.Paths;
+using LORVENIA.Common.Services.Recording.AudioCapturePipeline;
+using LORVENIA.Common.Services.Recording.AudioConverter;
+using LORVENIA.Common.Services.Recording.CaptureDeviceEnumerator;
+using LORVENIA.Common.Services.Recording.ProcessRunner;
 using LORVENIA.Common.Services.Recording.ToolLocator;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -18,6 +22,10 @@ public static class CommonServiceCollectionExtensions
         services.AddScoped<IPasswordService, PasswordService>();
         services.AddSingleton<IToolLocator, ToolLocator>();
         services.AddSingleton<IAudioPeaksComputer, AudioPeaksComputer>();
+        services.AddSingleton<IProcessRunner, ProcessRunner>();
+        services.AddSingleton<ICaptureDeviceEnumerator, CaptureDeviceEnumerator>();
+        services.AddSingleton<IAudioCapturePipelineStarter, AudioCapturePipelineStarter>();
+        services.AddSingleton<IAudioConverter, AudioConverter>();
         return services;
     }
 }

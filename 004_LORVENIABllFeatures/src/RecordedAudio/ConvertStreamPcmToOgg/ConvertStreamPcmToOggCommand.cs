@@ -1,4 +1,4 @@
-using LORVENIA.Bll.Services.RecordingStream;
+using LORVENIA.Common.Services.Recording.AudioConverter;
 using LORVENIA.Common.Services.Paths;
 using LORVENIA.Dal;
 using LORVENIA.Dal.Models;
@@ -20,12 +20,14 @@ public sealed class ConvertStreamPcmToOggHandler : IRequestHandler<ConvertStream
 {
     private readonly Is9DbContext _db;
     private readonly IPathService _pathService;
+    private readonly IAudioConverter _audioConverter;
     private readonly ILogger<ConvertStreamPcmToOggHandler> _logger;
 
-    public ConvertStreamPcmToOggHandler(Is9DbContext db, IPathService pathService, ILogger<ConvertStreamPcmToOggHandler> logger)
+    public ConvertStreamPcmToOggHandler(Is9DbContext db, IPathService pathService, IAudioConverter audioConverter, ILogger<ConvertStreamPcmToOggHandler> logger)
     {
         _db = db;
         _pathService = pathService;
+        _audioConverter = audioConverter;
         _logger = logger;
     }
 
@@ -75,7 +77,7 @@ public sealed class ConvertStreamPcmToOggHandler : IRequestHandler<ConvertStream
                     continue;
                 }
 
-                await StreamRecordingService.ConvertExamPcmToOggIfAnyAsync(
+                await _audioConverter.ConvertExamPcmToOggIfAnyAsync(
                     exam.Id,
                     folder,
                     cancellationToken);

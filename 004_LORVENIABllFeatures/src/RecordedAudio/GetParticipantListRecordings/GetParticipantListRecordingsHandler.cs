@@ -1,4 +1,3 @@
-using LORVENIA.Bll.Common.Dto;
 using LORVENIA.Common.Dal;
 using LORVENIA.Common.Dal.Extensions;
 using LORVENIA.Dal;

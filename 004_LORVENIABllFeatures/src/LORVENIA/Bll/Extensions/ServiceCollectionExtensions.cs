@@ -1,4 +1,5 @@
 using LORVENIA.Bll.Services.Audio;
+using LORVENIA.Bll.Services.RecordingStream;
 using LORVENIA.Bll.Services.Seeding;
 using LORVENIA.Common.Services;
 using MediatR;
@@ -31,6 +32,7 @@ public static class ServiceCollectionExtensions {
         // Scoped, so startup must resolve it inside a created scope.
         services.AddScoped<ISeedingService, SeedingService>();
         services.AddScoped<IParticipantAudioPeaksService, ParticipantAudioPeaksService>();
+        services.AddSingleton<StreamRecordingService>();
 
         return services;
     }
