@@ -1,9 +1,9 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using LORVENIA.Common.ErrorHandling;
-using LORVENIA.Common.Exceptions;
-using LORVENIA.Common.Services.Recording.ToolLocator;
 using LORVENIA.Common.ErrorHandling.StationsError;
+using LORVENIA.Common.Exceptions;
+using LORVENIA.Common.Services.Recording.ProcessRunner;
+using LORVENIA.Common.Services.Recording.ToolLocator;
 
 namespace LORVENIA.Common.Services.Audio;
 
@@ -11,7 +11,7 @@ namespace LORVENIA.Common.Services.Audio;
 /// Decodes the file with ffmpeg to mono s16le and keeps the loudest sample of each bucket, scaled
 /// to 0..65535 and stored as a little-endian UInt16.
 /// </summary>
-public sealed class AudioPeaksComputer(IToolLocator toolLocator) : IAudioPeaksComputer
+public sealed class AudioPeaksComputer(IToolLocator toolLocator, IProcessRunner processRunner) : IAudioPeaksComputer
 {
     private const int DecodeSampleRate = 8000;
 
@@ -20,25 +20,17 @@ public sealed class AudioPeaksComputer(IToolLocator toolLocator) : IAudioPeaksCo
 
     public async Task<AudioPeaksComputeResult> ComputeWithDurationAsync(string fullPath, int samples, int? durationSec, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo
-        {
-            FileName = toolLocator.ResolveFfmpegPath(),
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true
-        };
-        foreach (var arg in new[] { "-hide_banner", "-nostdin", "-loglevel", "error", "-i", fullPath, "-vn", "-ac", "1", "-ar", DecodeSampleRate.ToString(), "-f", "s16le", "pipe:1" })
-            psi.ArgumentList.Add(arg);
-
-        using var proc = Process.Start(psi) ?? throw ErrorRegistry.Common.Audio.PeaksDecodeError.Throw<ConflictException>();
+        var (proc, reader) = processRunner.StartTool(toolLocator.ResolveFfmpegPath(),
+            $"-hide_banner -nostdin -loglevel error -i \"{fullPath}\" -vn -ac 1 -ar {DecodeSampleRate} -f s16le pipe:1", "peaks");
         using var pcm = new MemoryStream();
-        var errTask = proc.StandardError.ReadToEndAsync(ct);
-        await proc.StandardOutput.BaseStream.CopyToAsync(pcm, ct);
-        await errTask;
-        await proc.WaitForExitAsync(ct);
-        if (proc.ExitCode != 0)
-            throw ErrorRegistry.Common.Audio.PeaksDecodeError.Throw<ConflictException>();
+        using (proc)
+        {
+            await proc.StandardOutput.BaseStream.CopyToAsync(pcm, ct);
+            await reader;
+            await proc.WaitForExitAsync(ct);
+            if (proc.ExitCode != 0)
+                throw ErrorRegistry.Common.Audio.PeaksDecodeError.Throw<ConflictException>();
+        }
 
         var total = (int)(pcm.Length / 2);
         if (total == 0 || samples <= 0)

@@ -1,10 +1,10 @@
-using System.Diagnostics;
 using System.Globalization;
 using LORVENIA.Common.Dal.Extensions;
 using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.Services.Paths;
 using LORVENIA.Common.Services.Recording;
+using LORVENIA.Common.Services.Recording.ProcessRunner;
 using LORVENIA.Common.Services.Recording.ToolLocator;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -20,6 +20,7 @@ public sealed class GetDeviceAudioRangeHandler(
     Is9DbContext db,
     IPathService pathService,
     IToolLocator toolLocator,
+    IProcessRunner processRunner,
     ILogger<GetDeviceAudioRangeHandler> logger) : IRequestHandler<GetDeviceAudioRangeQuery, GetDeviceAudioRangeResult>
 {
     public async Task<GetDeviceAudioRangeResult> Handle(GetDeviceAudioRangeQuery request, CancellationToken ct)
@@ -36,7 +37,7 @@ public sealed class GetDeviceAudioRangeHandler(
 
         // The device's length is the end of its longest recording, as the recordings list reports it.
         var totalMs = recordings.Max() ?? long.MaxValue;
-        if (request.StartOffsetMs < 0 || request.StartOffsetMs >= totalMs)
+        if (request.StartOffsetMs >= totalMs)
             throw ErrorRegistry.Recording.Audio.StartBiggerThanFinish.Throw<ValidationException>();
         if (request.EndOffsetMs <= request.StartOffsetMs)
             throw ErrorRegistry.Recording.Audio.EndBiggerThanStart.Throw<ValidationException>();
@@ -46,11 +47,11 @@ public sealed class GetDeviceAudioRangeHandler(
         var pcm = Path.Combine(folder, baseName + ".pcm");
         var ogg = Path.Combine(folder, baseName + ".ogg");
 
-        string[] input;
+        string input;
         if (File.Exists(pcm))
-            input = ["-f", "s16le", "-ar", AudioConstants.SampleRate.ToString(), "-ac", AudioConstants.Channels.ToString(), "-i", pcm];
+            input = $"-f s16le -ar {AudioConstants.SampleRate} -ac {AudioConstants.Channels} -i \"{pcm}\"";
         else if (File.Exists(ogg))
-            input = ["-i", ogg];
+            input = $"-i \"{ogg}\"";
         else
             throw ErrorRegistry.Common.Audio.NotFound.Throw<NotFoundException>();
 
@@ -59,30 +60,23 @@ public sealed class GetDeviceAudioRangeHandler(
             $"{baseName}_{request.StartOffsetMs}-{request.EndOffsetMs}.ogg");
     }
 
-    private async Task<byte[]> CutAsync(string[] input, long startMs, long endMs, CancellationToken ct)
+    private async Task<byte[]> CutAsync(string input, long startMs, long endMs, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo
-        {
-            FileName = toolLocator.ResolveFfmpegPath(),
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true
-        };
         string Seconds(long ms) => (ms / 1000.0).ToString(CultureInfo.InvariantCulture);
-        foreach (var arg in (string[])["-hide_banner", "-nostdin", "-loglevel", "error", .. input,
-                     "-ss", Seconds(startMs), "-t", Seconds(endMs - startMs), "-c:a", "libopus", "-f", "ogg", "pipe:1"])
-            psi.ArgumentList.Add(arg);
-
-        using var proc = Process.Start(psi) ?? throw ErrorRegistry.Recording.Audio.CutFfmpegError.Throw<ConflictException>();
+        var (proc, reader) = processRunner.StartTool(toolLocator.ResolveFfmpegPath(),
+            $"-hide_banner -nostdin -loglevel error {input} -ss {Seconds(startMs)} -t {Seconds(endMs - startMs)} -c:a libopus -f ogg pipe:1",
+            "audio-range");
         using var output = new MemoryStream();
-        var err = proc.StandardError.ReadToEndAsync(ct);
-        await proc.StandardOutput.BaseStream.CopyToAsync(output, ct);
-        await proc.WaitForExitAsync(ct);
-        if (proc.ExitCode != 0)
+        using (proc)
         {
-            logger.LogError("ffmpeg cut failed. exit={ExitCode}, stderr={Stderr}", proc.ExitCode, await err);
-            throw ErrorRegistry.Recording.Audio.CutFfmpegError.Throw<ConflictException>();
+            await proc.StandardOutput.BaseStream.CopyToAsync(output, ct);
+            await reader;
+            await proc.WaitForExitAsync(ct);
+            if (proc.ExitCode != 0)
+            {
+                logger.LogError("ffmpeg cut failed. exit={ExitCode}", proc.ExitCode);
+                throw ErrorRegistry.Recording.Audio.CutFfmpegError.Throw<ConflictException>();
+            }
         }
 
         return output.ToArray();
