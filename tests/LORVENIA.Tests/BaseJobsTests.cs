@@ -4,6 +4,7 @@ using System.Text.Json;
 using LORVENIA.Bll.Services.Seeding;
 using LORVENIA.Common.ErrorHandling.StationsError;
 using LORVENIA.Dal.Enums;
+using LORVENIA.Dal.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -74,6 +75,26 @@ public class BaseJobsTests(AppFixture app)
         Assert.Equal(variantId, saved.VariantId);
         Assert.Equal(13, saved.Marks.Count);
         Assert.Equal(3, saved.Marks.Single(m => m.CriteriaId == 9).Value);
+    }
+
+    [Fact]
+    public async Task SaveMarks_InsertsAMarkTheParticipantHasNoRowFor()
+    {
+        var package = await app.AddPackageAsync(1);
+        var id = package.Exam.Participants.Single().Id;
+        await app.DbAsync(db => db.Set<ParticipantMark>().Where(m => m.ParticipantId == id && (m.CriteriaId == 2 || m.CriteriaId == 9)).ExecuteDeleteAsync());
+
+        var response = await _client.PostAsJsonAsync("api/ParticipantMarks/save", new
+        {
+            participantId = id,
+            variantId = package.Exam.Variants.Single().Id,
+            marks = new[] { new { criteriaId = 2, value = 1 }, new { criteriaId = 9, value = 2 } }
+        });
+
+        response.EnsureSuccessStatusCode();
+        var marks = await app.DbAsync(db => db.Set<ParticipantMark>().Where(m => m.ParticipantId == id).ToListAsync());
+        Assert.Equal(1, marks.Single(m => m.CriteriaId == 2).Value);
+        Assert.Equal(2, marks.Single(m => m.CriteriaId == 9).Value);
     }
 
     [Fact]

@@ -9,6 +9,7 @@ public class ParticipantMarkConfiguration : IEntityTypeConfiguration<Participant
     public void Configure(EntityTypeBuilder<ParticipantMark> builder)
     {
         builder.HasKey(m => m.Id);
+        builder.Property(m => m.Id).ValueGeneratedNever();
 
         // Marks go with their participant; a criterion with marks cannot be deleted.
         builder.HasOne(m => m.Participant)

@@ -343,7 +343,6 @@ namespace LORVENIA.Dal.Migrations
             modelBuilder.Entity("LORVENIA.Dal.Models.ParticipantMark", b =>
                 {
                     b.Property<Guid>("Id")
-                        .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
                     b.Property<int>("CriteriaId")

@@ -340,7 +340,6 @@ namespace LORVENIA.Dal.Migrations
             modelBuilder.Entity("LORVENIA.Dal.Models.ParticipantMark", b =>
                 {
                     b.Property<Guid>("Id")
-                        .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
                     b.Property<int>("CriteriaId")
