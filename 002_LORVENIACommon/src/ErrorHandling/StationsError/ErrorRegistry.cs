@@ -416,7 +416,7 @@ namespace LORVENIA.Common.ErrorHandling.StationsError
                     "Проверка уже завершена.");
 
                 public static readonly ErrorDescriptor StartError =
-                    new("RCD:EXAM:FINISH_ERROR",
+                    new("RCD:EXAM:START_ERROR",
                     ErrorCodeBuilder.Build(Module, Domain, 5),
                     "Проверка уже начата.");
 

@@ -1,3 +1,4 @@
+using LORVENIA.Common.Constants;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.ErrorHandling.StationsError;
@@ -30,7 +31,12 @@ namespace LORVENIA.Common.Features.Auth.ChangePassword
             // Сразу применяем новый хеш пароля к модели пользователя
             user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(request.NewPassword);
 
-            _passwordService.SavePasswordHash(user.PasswordHash);
+            // Only the admin account's password is kept in the stored hash; another user's is saved
+            // with the user.
+            if (user.Username == AuthConstants.DefaultUsername)
+                _passwordService.SavePasswordHash(user.PasswordHash);
+            else
+                await _userRepository.SaveChangesAsync(cancellationToken);
 
             return GenericCommandResult.Ok();
         }

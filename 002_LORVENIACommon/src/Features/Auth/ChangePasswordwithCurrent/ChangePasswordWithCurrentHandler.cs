@@ -1,3 +1,4 @@
+using LORVENIA.Common.Constants;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.ErrorHandling.StationsError;
@@ -27,13 +28,21 @@ namespace LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent
                 throw ErrorExtensions.Throw<NotFoundException>(ErrorRegistry.Common.User.NotFound);
             }
 
-            if (!await _passwordService.ValidatePassword(request.CurrentPassword, cancellationToken))
+            // The current password is checked against this user's own hash; the stored hash is the
+            // admin account's.
+            var currentHash = (user.Username == AuthConstants.DefaultUsername ? _passwordService.GetStoredHash() : null) ?? user.PasswordHash;
+            if (!BCrypt.Net.BCrypt.Verify(request.CurrentPassword, currentHash))
             {
                 throw ErrorExtensions.Throw<ForbiddenException>(ErrorRegistry.Common.System.ValidationError, "Неверный текущий пароль");
             }
 
             user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(request.NewPassword);
-            _passwordService.SavePasswordHash(user.PasswordHash);
+            // Only the admin account's password is kept in the stored hash; another user's is saved
+            // with the user.
+            if (user.Username == AuthConstants.DefaultUsername)
+                _passwordService.SavePasswordHash(user.PasswordHash);
+            else
+                await _userRepository.SaveChangesAsync(cancellationToken);
 
             return GenericCommandResult.Ok();
         }

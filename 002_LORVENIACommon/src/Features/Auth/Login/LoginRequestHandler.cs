@@ -1,3 +1,4 @@
+using LORVENIA.Common.Constants;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.ErrorHandling.StationsError;
@@ -30,7 +31,9 @@ public class LoginRequestHandler : IRequestHandler<LoginRequest, LoginResult>
             throw ErrorExtensions.Throw<NotFoundException>(ErrorRegistry.Common.User.NotFound);
         }
 
-        var storedPasswordHash = _passwordService.GetStoredHash();
+        // The stored hash is the admin account's password (PasswordService); any other user is
+        // checked against its own hash.
+        var storedPasswordHash = user.Username == AuthConstants.DefaultUsername ? _passwordService.GetStoredHash() : null;
 
         if (storedPasswordHash != null)
         {

@@ -184,8 +184,18 @@ namespace LORVENIA.Common.Services.Recording.AudioConverter
 
             // Stderr is read to the end before waiting for exit, so the process cannot block on a
             // full stderr pipe.
-            var err = await proc.StandardError.ReadToEndAsync(ct);
-            await proc.WaitForExitAsync(ct);
+            string err;
+            try
+            {
+                err = await proc.StandardError.ReadToEndAsync(ct);
+                await proc.WaitForExitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled conversion stops ffmpeg too, so it does not go on writing the OGG.
+                proc.Kill(entireProcessTree: true);
+                throw;
+            }
 
             if (proc.ExitCode != 0)
             {
