@@ -1,3 +1,4 @@
+using LORVENIA.Bll.Features.Auth.GetCurrentUser;
 using LORVENIA.Common.Dal.Entities;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.Features.Auth.ChangePassword;
@@ -50,5 +51,21 @@ public class AuthTests(AppFixture app)
 
         Assert.True((await SendAsync(new LoginRequest(username, "next"))).Success);
         Assert.True((await SendAsync(new LoginRequest("admin", "123456"))).Success);
+    }
+
+    [Fact]
+    public async Task CurrentUser_TellsWhetherTheAdminStillHasTheDefaultPassword()
+    {
+        await SendAsync(new ChangePasswordRequest { Username = "admin", NewPassword = "123456" });
+        Assert.True((await SendAsync(new GetCurrentUserRequest())).IsDefaultPassword);
+        try
+        {
+            await SendAsync(new ChangePasswordRequest { Username = "admin", NewPassword = "changed" });
+            Assert.False((await SendAsync(new GetCurrentUserRequest())).IsDefaultPassword);
+        }
+        finally
+        {
+            await SendAsync(new ChangePasswordRequest { Username = "admin", NewPassword = "123456" });
+        }
     }
 }

@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using LORVENIA.Bll.Features.Participants.ResetAudio;
 using LORVENIA.Bll.Services.Seeding;
 using LORVENIA.Common.ErrorHandling.StationsError;
 using LORVENIA.Dal.Enums;
 using LORVENIA.Dal.Models;
+using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -167,6 +169,14 @@ public class BaseJobsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Marks_OfAnUnknownParticipant_Answer404()
+    {
+        var response = await _client.GetAsync($"api/participants/{Guid.NewGuid()}/marks");
+
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Audio_AndTempAudio_AreServedFromTheirFolders()
     {
         var examId = Guid.NewGuid();
@@ -257,6 +267,44 @@ public class BaseJobsTests(AppFixture app)
         var saved = await app.DbAsync(db => db.Participants.SingleAsync(p => p.Id == p1.Id));
         Assert.Equal(42, saved.AnswerLength);
         Assert.True(saved.IsAudioReplaced);
+    }
+
+    [Fact]
+    public async Task ReassignAudio_ReplacesATempFileLeftByAnInterruptedRun()
+    {
+        var package = await app.AddPackageAsync(2);
+        var examId = package.Exam.Id;
+        var (p1, p2) = (package.Exam.Participants.First(), package.Exam.Participants.Last());
+        var folder = app.Paths.GetExamAudioFolder(examId);
+        await File.WriteAllTextAsync(Path.Combine(folder, $"{p1.GlobalId}.ogg"), "first");
+        await File.WriteAllTextAsync(Path.Combine(folder, $"{p2.GlobalId}.ogg"), "second");
+        await File.WriteAllTextAsync(Path.Combine(folder, $"tmp_{p1.GlobalId}.ogg"), "stale");
+        await File.WriteAllTextAsync(Path.Combine(folder, $"tmp_{p2.GlobalId}.ogg"), "stale");
+
+        var response = await _client.PostAsJsonAsync("api/participants/reassign-audio", new
+        {
+            examId,
+            items = new[] { new { participantId = p1.Id, newGlobalId = p2.GlobalId }, new { participantId = p2.Id, newGlobalId = p1.GlobalId } }
+        });
+
+        response.EnsureSuccessStatusCode();
+        Assert.Equal("second", await File.ReadAllTextAsync(Path.Combine(folder, $"{p1.GlobalId}.ogg")));
+        Assert.Equal("first", await File.ReadAllTextAsync(Path.Combine(folder, $"{p2.GlobalId}.ogg")));
+    }
+
+    [Fact]
+    public async Task ResetAudio_DeletesTheRecordingNamedByGlobalId()
+    {
+        var package = await app.AddPackageAsync(1);
+        var participant = package.Exam.Participants.Single();
+        var file = Path.Combine(app.Paths.GetExamAudioFolder(package.Exam.Id), $"{participant.GlobalId}.ogg");
+        await File.WriteAllTextAsync(file, "audio");
+
+        using var scope = app.Factory.Services.CreateScope();
+        var result = await scope.ServiceProvider.GetRequiredService<IMediator>().Send(new ResetParticipantAudioCommand(participant.Id, "123456"));
+
+        Assert.Equal(ResetAudioStatus.Success, result.Status);
+        Assert.False(File.Exists(file));
     }
 
     [Fact]

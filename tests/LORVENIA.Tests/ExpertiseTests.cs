@@ -76,6 +76,31 @@ public class ExpertiseTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Upload_OverwriteWhoseSaveFails_KeepsTheOldPackage()
+    {
+        var xml = PackageFile.NewXml(1);
+        var path = PackageFile.Write(NewFolder(), xml);
+        await _client.PostAsJsonAsync("api/expertises/upload-expertise-package", new { path, overwriteAllowed = false });
+        var first = await ParticipantAsync(xml.Exam.Participants[0].GlobalId);
+
+        // The database refuses the new exam row, as it would on a full disk.
+        await app.DbAsync(db => db.Database.ExecuteSqlRawAsync("CREATE TRIGGER refuse_exam BEFORE INSERT ON Exams BEGIN SELECT RAISE(ABORT, 'refused'); END"));
+        HttpResponseMessage overwritten;
+        try
+        {
+            overwritten = await _client.PostAsJsonAsync("api/expertises/upload-expertise-package", new { path, overwriteAllowed = true });
+        }
+        finally
+        {
+            await app.DbAsync(db => db.Database.ExecuteSqlRawAsync("DROP TRIGGER refuse_exam"));
+        }
+
+        Assert.Equal(HttpStatusCode.Conflict, overwritten.StatusCode);
+        Assert.Equal(first.Id, (await ParticipantAsync(xml.Exam.Participants[0].GlobalId)).Id);
+        Assert.True(File.Exists(Path.Combine(app.Paths.GetExpertisePackageFolder(xml.Id), $"{xml.Exam.Participants[0].GlobalId}.ogg")));
+    }
+
+    [Fact]
     public async Task List_AndDetails_OfAnUploadedPackage()
     {
         var xml = await UploadAsync();

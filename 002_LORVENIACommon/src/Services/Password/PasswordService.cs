@@ -1,3 +1,4 @@
+using LORVENIA.Common.Constants;
 using LORVENIA.Common.Repositories.Interfaces;
 using LORVENIA.Common.Services.Paths;
 using BCrypt.Net;
@@ -19,13 +20,12 @@ public class PasswordService : IPasswordService
     }
 
     /// <summary>
-    /// The argument is ignored. The result is true whenever no stored hash can be read, including a
-    /// corrupt or missing file.
+    /// True when the given hash is the default password's, or when there is none (a corrupt or
+    /// missing file), as the seeded admin account then still has the default password.
     /// </summary>
     public bool IsDefaultPassword(string currentHash)
     {
-        var stored = GetStoredHash();
-        return stored == null;
+        return currentHash == null || BCrypt.Net.BCrypt.Verify(AuthConstants.DefaultPassword, currentHash);
     }
 
     public string? GetStoredHash()

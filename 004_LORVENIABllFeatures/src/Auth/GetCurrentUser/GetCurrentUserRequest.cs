@@ -26,11 +26,11 @@ public class CurrentUserHandler(IPasswordService passwordService)
     public Task<CurrentUserResponse> Handle(GetCurrentUserRequest request,
         CancellationToken cancellationToken)
     {
-        // BCrypt salts each hash, so this produces a different hash on every call.
+        // The admin's stored hash is the one compared with the default password.
         var response = new CurrentUserResponse
         {
             IsDefaultPassword = passwordService.IsDefaultPassword(
-                BCrypt.Net.BCrypt.HashPassword("123456"))
+                passwordService.GetStoredHash())
         };
         return Task.FromResult(response);
     }

@@ -146,11 +146,10 @@ public sealed class ConfirmExamAudioImportHandler(
                 missing.Add(gid);
         }
 
-        // The temp folder is deleted before SaveChangesAsync. If saving fails, files already moved
-        // stay in storage while the database flags are not stored.
-        Directory.Delete(tempFolderPath, recursive: true);
-
         await db.SaveChangesAsync(ct);
+
+        // The temp folder is deleted only after the flags are saved.
+        Directory.Delete(tempFolderPath, recursive: true);
 
         // Runs against the database after the first save, so it sees the HasAudio flags just
         // written. Marking the exam requires every participant to have a room or a non-removed

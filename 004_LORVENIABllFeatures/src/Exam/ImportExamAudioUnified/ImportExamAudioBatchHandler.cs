@@ -81,6 +81,9 @@ public sealed class ImportExamAudioBatchHandler : IRequestHandler<ImportExamAudi
 
         foreach (var is9m in resolved)
         {
+            // Audio this archive has staged; it is taken into the batch only once the whole archive
+            // is read, and deleted if the archive fails part way.
+            var staged = new List<(Guid GlobalId, string Path)>();
             try
             {
                 using var ms = is9m.OpenRead();
@@ -143,14 +146,6 @@ public sealed class ImportExamAudioBatchHandler : IRequestHandler<ImportExamAudi
                     .Where(e => e.FullName.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase))
                     .ToDictionary(e => Path.GetFileName(e.FullName), e => e, StringComparer.OrdinalIgnoreCase);
 
-                // An archive counts as processed once it passes validation, even if none of its
-                // ogg entries match a participant.
-                processedFileNames.Add(is9m.FileName);
-
-                // The export date comes from the first processed archive only and is applied to
-                // every participant in the batch.
-                globalExportDate ??= xmlDto.ExportDate;
-
                 foreach (var map in mapping)
                 {
                     var fileName = $"{map.GlobalId}.ogg";
@@ -160,25 +155,39 @@ public sealed class ImportExamAudioBatchHandler : IRequestHandler<ImportExamAudi
                         // archives apart. Without it, the second copy would overwrite the first,
                         // and the overlap check below would lose a file it counts.
                         var aggregatedPath = Path.Combine(aggregatedFolder, $"{map.GlobalId:N}_{Guid.NewGuid():N}.ogg");
+                        staged.Add((map.GlobalId, aggregatedPath));
                         using (var entryStream = entry.Open())
                         using (var outStream = File.Create(aggregatedPath))
                         {
                             await entryStream.CopyToAsync(outStream, ct);
                         }
-
-                        if (!incomingAudioByGlobal.TryGetValue(map.GlobalId, out var list))
-                            incomingAudioByGlobal[map.GlobalId] = list = [];
-                        list.Add(new ParticipantInArchive(aggregatedPath, is9m.FileName));
-
-                        // If a participant appears in several archives, the last archive's data
-                        // wins here, but that case returns before the data is used.
-                        if (incomingMap.TryGetValue(map.GlobalId, out var dto))
-                            allIncomingByGlobal[map.GlobalId] = dto;
                     }
+                }
+
+                // An archive counts as processed once it passes validation and its audio is copied,
+                // even if none of its ogg entries match a participant.
+                processedFileNames.Add(is9m.FileName);
+
+                // The export date comes from the first processed archive only and is applied to
+                // every participant in the batch.
+                globalExportDate ??= xmlDto.ExportDate;
+
+                foreach (var (globalId, aggregatedPath) in staged)
+                {
+                    if (!incomingAudioByGlobal.TryGetValue(globalId, out var list))
+                        incomingAudioByGlobal[globalId] = list = [];
+                    list.Add(new ParticipantInArchive(aggregatedPath, is9m.FileName));
+
+                    // If a participant appears in several archives, the last archive's data
+                    // wins here, but that case returns before the data is used.
+                    if (incomingMap.TryGetValue(globalId, out var dto))
+                        allIncomingByGlobal[globalId] = dto;
                 }
             }
             catch (Exception ex)
             {
+                foreach (var (_, path) in staged)
+                    TryDelete(path);
                 invalid.Add(new(is9m.FileName, $"Критическая ошибка при обработке архива"));
                 _logger.LogWarning(ex, "Archive with name: {FileName} failed.", is9m.FileName);
             }
@@ -194,14 +203,14 @@ public sealed class ImportExamAudioBatchHandler : IRequestHandler<ImportExamAudi
         //  There are intersects of participants.
         var multi = incomingAudioByGlobal.Where(kv => kv.Value.Count > 1).Select(kv => kv.Key).ToList();
         // A participant found in more than one archive aborts the whole import. No audio is stored
-        // and nothing is saved, and the result lists each such person with the archive names. The
-        // lookup uses GlobalId alone.
+        // and nothing is saved, and the result lists each such person of this exam with the archive
+        // names.
         if (multi.Count > 0)
         {
             _logger.LogInformation("В импортируемых архивах найдены пересекающиеся участники.");
             Directory.Delete(aggregatedFolder, recursive: true);
             var ops = await _db.Participants
-                .Where(p => multi.Contains(p.GlobalId))
+                .Where(p => p.ExamId == exam.Id && multi.Contains(p.GlobalId))
                 .ToListAsync(ct);
 
             var invalidParticipantWithArchives = ops

@@ -25,7 +25,7 @@ public sealed class UpdateExpertHandler(Is9DbContext db, ILogger<UpdateExpertHan
         // round trip.
         Validate(request);
 
-        var expert = await db.Experts.FirstOrDefaultAsync(x => x.Id == request.Id, ct);
+        var expert = await db.Experts.Include(x => x.Packages).FirstOrDefaultAsync(x => x.Id == request.Id, ct);
         if (expert is null)
         {
             logger.LogWarning("Эксперт {Id} не найден.", request.Id);
@@ -37,14 +37,14 @@ public sealed class UpdateExpertHandler(Is9DbContext db, ILogger<UpdateExpertHan
         expert.FirstName = request.FirstName.Trim();
         expert.LastName = request.LastName.Trim();
         expert.MiddleName = request.MiddleName?.Trim();
-        expert.Position = request.Position;
+        expert.Position = request.Position?.Trim();
         // NormalizedName is derived from the name fields, so it must be recomputed after they are
         // assigned. Computing it earlier would store the previous name's value.
         expert.NormalizedName = ExpertNameExtensions.NormalizedName(expert);
 
         await db.SaveChangesAsync(ct);
 
-        return new ExpertDto(expert.Id, expert.FirstName, expert.LastName, expert.MiddleName, expert.Position, false);
+        return new ExpertDto(expert.Id, expert.FirstName, expert.LastName, expert.MiddleName, expert.Position, expert.Packages.Any());
     }
 
     /// <summary>

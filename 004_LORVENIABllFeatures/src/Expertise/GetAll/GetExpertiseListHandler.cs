@@ -9,8 +9,8 @@ public class GetExpertiseListHandler(IExpertisePackageRepository repository, ILo
     : IRequestHandler<GetExpertiseListQuery, List<ExpertiseListItemDto>>
 {
     /// <summary>
-    /// If the repository fails, the error is only logged and an empty list is returned. Callers
-    /// then cannot tell a failure from having no packages.
+    /// If the repository fails, the error is logged and thrown on, so callers can tell a failure
+    /// from having no packages.
     /// </summary>
     public async Task<List<ExpertiseListItemDto>> Handle(GetExpertiseListQuery request, CancellationToken cancellationToken)
     {
@@ -22,6 +22,7 @@ public class GetExpertiseListHandler(IExpertisePackageRepository repository, ILo
         catch (Exception ex)
         {
             logger.LogError(ex, "Не удалось получить список экспертиз.");
+            throw;
         }
 
         // The dots in the date format are literal, so the text is always day.month.four-digit-year

@@ -36,14 +36,17 @@ public class UploadExpertisePackageHandler
     private readonly string _uploadTempPath;
     private readonly IPathService _pathService;
     private readonly IParticipantAudioPeaksService _peaksService;
+    private readonly Is9DbContext _db;
 
     public UploadExpertisePackageHandler(
+        Is9DbContext db,
         IExpertisePackageRepository repository,
         ICriteriaRepository criteriaRepository,
         IPathService pathService,
         IParticipantAudioPeaksService peaksService,
         ILogger<UploadExpertisePackageHandler> logger)
     {
+        _db = db;
         _repository = repository;
         _criteriaRepository = criteriaRepository;
         _logger = logger;
@@ -112,8 +115,10 @@ public class UploadExpertisePackageHandler
                 throw ErrorRegistry.Expertise.Package.AlreadyExists.Throw<ConflictException>();
             }
 
-            // 5) Перезапись: если нужно — удаляем старый пакет
-            await HandleOverwriteIfNeededAsync(
+            // 5) Перезапись: если нужно — удаляем старый пакет. The removal is committed only with
+            // the new package, and the old folder is deleted after that.
+            await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
+            var oldPackageFolder = await HandleOverwriteIfNeededAsync(
                 examExternalId: xml.Exam.Id,
                 expertId: xml.Expert.Id,
                 ppe: xml.Exam.Ppe, // <-- прокидываем PPE
@@ -132,6 +137,7 @@ public class UploadExpertisePackageHandler
             {
                 await _repository.AddAsync(model, cancellationToken);
                 await _repository.SaveChangesAsync(cancellationToken);
+                await transaction.CommitAsync(cancellationToken);
             }
             catch (Exception ex)
             {
@@ -141,6 +147,9 @@ public class UploadExpertisePackageHandler
             }
             
             
+            if (oldPackageFolder != null && Directory.Exists(oldPackageFolder))
+                Directory.Delete(oldPackageFolder, recursive: true);
+
             // 8) Извлекаем аудио и строим пик-данные
             var packageFolder = _pathService.GetExpertisePackageFolder(xml.Id);
             // Audio is extracted only after the package row is saved, so a save failure leaves no
@@ -219,25 +228,25 @@ public class UploadExpertisePackageHandler
         }
     }
 
-    private async Task HandleOverwriteIfNeededAsync(Guid examExternalId, int expertId, string ppe,
+    /// <summary>
+    /// Removes the existing package's rows in the caller's transaction and returns its folder, which
+    /// the caller deletes once the new package is saved; null when there is none.
+    /// </summary>
+    private async Task<string?> HandleOverwriteIfNeededAsync(Guid examExternalId, int expertId, string ppe,
         CancellationToken cancellationToken)
     {
         var packageId = await _repository.GetPackageIdByExamInfoAsync(examExternalId, expertId, ppe, cancellationToken);
 
         // Guid.Empty is treated the same as no existing package.
         if (packageId == null || packageId.Value == Guid.Empty)
-            return;
+            return null;
 
         _logger.LogInformation("Overwriting existing package {PackageId}", packageId);
 
-        // The database row is removed and saved before the folder is deleted. A folder delete
-        // error therefore leaves the row already gone.
         await _repository.RemoveByIdAsync(packageId.Value, cancellationToken);
         await _repository.SaveChangesAsync(cancellationToken);
 
-        var oldPath = _pathService.GetExpertisePackageFolder(packageId.Value);
-        if (Directory.Exists(oldPath))
-            Directory.Delete(oldPath, recursive: true);
+        return _pathService.GetExpertisePackageFolder(packageId.Value);
     }
 
     private void ExtractAudioFiles(ZipFile zip, string destinationFolder)

@@ -112,10 +112,9 @@ namespace LORVENIA.Bll.Features.Expertises.Export
 
             try
             {
-                // 7. Фиксируем время выгрузки и статус
+                // 7. Фиксируем время выгрузки и статус (saved only once the package file exists)
                 pkg.LastIssuedDateTime = DateTime.Now;
                 exam.ExamStatus = ExamStatus.Sent;
-                await _db.SaveChangesAsync(ct);
 
                 // 4. Базовый список вариантов
                 var examVariants = await _db.ExamVariants

@@ -1,5 +1,8 @@
 using LORVENIA.Common.Dal.Entities;
 using LORVENIA.Common.Dal.Extensions;
+using LORVENIA.Common.ErrorHandling;
+using LORVENIA.Common.ErrorHandling.StationsError;
+using LORVENIA.Common.Exceptions;
 using LORVENIA.Dal;
 using LORVENIA.Dal.Models;
 using MediatR;
@@ -34,7 +37,8 @@ public sealed class GetParticipantMarksHandler : IRequestHandler<GetParticipantM
                               Value = (int?)m.Value
                           }).ToList()
                       })
-                      .FirstOrDefaultAsync(ct);
+                      .FirstOrDefaultAsync(ct)
+                ?? throw ErrorRegistry.Expertise.Participant.NotFound.Throw<NotFoundException>();
 
         var fullName = StringExtensions.BuildFio(p?.LastName, p?.FirstName, p?.MiddleName);
 

@@ -15,7 +15,7 @@ public sealed class MarkParticipantEndHandler(
     IStreamingRecordingDurationProvider durationProvider
 ) : IRequestHandler<MarkParticipantEndCommand>
 {
-    public async Task<Unit> Handle(MarkParticipantEndCommand r, CancellationToken ct)
+    public async Task Handle(MarkParticipantEndCommand r, CancellationToken ct)
     {
         var participant = await db.Participants
             .AsTracking()
@@ -37,7 +37,7 @@ public sealed class MarkParticipantEndHandler(
         if (activeStreams.Count == 0)
         {
             await db.SaveChangesAsync(ct);
-            return Unit.Value;
+            return;
         }
 
         var activeStreamIds = activeStreams.Select(x => x.Id).ToList();
@@ -54,7 +54,7 @@ public sealed class MarkParticipantEndHandler(
         if (openSlices.Count == 0)
         {
             await db.SaveChangesAsync(ct);
-            return Unit.Value;
+            return;
         }
 
         var runningSnapshot = await durationProvider.GetActiveDurationsMsSnapshotAsync(r.ExamId, activeStreams, ct);
@@ -87,6 +87,6 @@ public sealed class MarkParticipantEndHandler(
         participant.AnswerEndMs = participantAnswerEndMs;
 
         await db.SaveChangesAsync(ct);
-        return Unit.Value;
+        return;
     }
 }

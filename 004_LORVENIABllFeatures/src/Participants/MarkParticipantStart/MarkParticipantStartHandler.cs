@@ -13,7 +13,7 @@ namespace LORVENIA.Bll.Features.Participants.MarkParticipantStart;
 public sealed class MarkParticipantStartHandler(
     Is9DbContext db,
     IStreamingRecordingDurationProvider durationProvider
-) : IRequestHandler<MarkParticipantStartCommand>
+) : IRequestHandler<MarkParticipantStartCommand, Unit>
 {
     public async Task<Unit> Handle(MarkParticipantStartCommand r, CancellationToken ct)
     {

@@ -95,7 +95,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
 
         // Every existing file is first renamed to tmp_<GlobalId>.ogg. Without this, a swap would
         // overwrite the second file before it was read. Participants without a file get no tmp
-        // copy.
+        // copy; a tmp file left by an interrupted run is replaced.
         foreach (var p in participants)
         {
             var originalPath = Path.Combine(folder, $"{p.GlobalId}.ogg");
@@ -104,7 +104,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
                 continue;
 
             var tmpPath = Path.Combine(folder, $"tmp_{p.GlobalId}.ogg");
-            File.Copy(originalPath, tmpPath, false);
+            File.Copy(originalPath, tmpPath, true);
             File.Delete(originalPath);
         }
 

@@ -117,9 +117,9 @@ public sealed class ReassignTwoParticipantsAudioHandler
                 var temp = TempPath(p.GlobalId);
 
                 // The temp file is named after the old owner's GlobalId, so the second loop finds
-                // it with TempPath(newGid). Copy without overwrite throws if a temp file is
-                // already there, which aborts before any database change.
-                File.Copy(current, temp, overwrite: false);
+                // it with TempPath(newGid). A temp file left by an interrupted run is replaced by
+                // the current recording.
+                File.Copy(current, temp, overwrite: true);
                 File.Delete(current);
             }
         }

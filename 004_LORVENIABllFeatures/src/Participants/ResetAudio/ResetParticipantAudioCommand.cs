@@ -52,7 +52,7 @@ public class ResetParticipantAudioHandler
                 ResetAudioStatus.ParticipantNotFound, "Участник не найден");
 
         var examFolder = _pathService.GetExamAudioFolder(participant.ExamId);
-        var audioPath = Path.Combine(examFolder, $"{participant.Id}.ogg");
+        var audioPath = Path.Combine(examFolder, $"{participant.GlobalId}.ogg");
 
         // A missing file is not an error; the flags are still reset. A failed delete returns
         // before the save, so the database keeps HasAudio set.

@@ -144,7 +144,7 @@ public sealed class UploadExamVariants
             {
                 // Any failure here, including cancellation, is rolled back and reported as a save
                 // error. The original exception is only logged.
-                await tx.RollbackAsync(ct);
+                await tx.RollbackAsync(CancellationToken.None);
                 logger.LogError(ex, "Ошибка при сохранении вариантов для даты ИС-9 {ExamId}", exam.Id);
 
                 throw ErrorRegistry.Common.System.SaveDbError.Throw();

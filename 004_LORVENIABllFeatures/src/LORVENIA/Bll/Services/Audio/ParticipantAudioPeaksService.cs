@@ -24,6 +24,12 @@ namespace LORVENIA.Bll.Services.Audio
         private const int DefaultSamples = 2000;
         private const int BatchSize = 50; // RAM üçün əlverişli ölçü
 
+        /// <summary>
+        /// Batches may compute at the same time, but only one at a time writes to the context and
+        /// the shared dictionary.
+        /// </summary>
+        private readonly SemaphoreSlim _saveGate = new(1, 1);
+
         public ParticipantAudioPeaksService(
             Is9DbContext db,
             IAudioPeaksComputer peaksComputer,
@@ -155,15 +161,15 @@ namespace LORVENIA.Bll.Services.Audio
             // bu yüzdən batch-lar arasında sem qoy
             int perBatchTasks = Math.Clamp(Environment.ProcessorCount / 4, 1, 2);
             using var batchSem = new SemaphoreSlim(perBatchTasks);
+            var batchTasks = new List<Task>(batches.Count);
 
             foreach (var batch in batches)
             {
                 await batchSem.WaitAsync(ct);
 
-                // Each batch runs on its own task and is not awaited here; the semaphore alone
-                // bounds how many batches run at once and is the only signal that they have
-                // finished.
-                _ = Task.Run(async () =>
+                // Each batch runs on its own task; the semaphore bounds how many batches run at
+                // once, and the tasks are awaited at the end so that a failed batch is reported.
+                batchTasks.Add(Task.Run(async () =>
                 {
                     try
                     {
@@ -182,13 +188,14 @@ namespace LORVENIA.Bll.Services.Audio
                     {
                         batchSem.Release();
                     }
-                }, ct);
+                }, ct));
             }
 
             // yığıncaq: hamını bitir
             for (int i = 0; i < perBatchTasks; i++)
                 await batchSem.WaitAsync(ct);
             batchSem.Release(perBatchTasks);
+            await Task.WhenAll(batchTasks);
 
             // Processed counts the candidates sent to compute, which is Updated plus Failed once
             // every batch has completed.
@@ -254,48 +261,56 @@ namespace LORVENIA.Bll.Services.Audio
             int updated = 0;
             int failed = 0;
 
-            foreach (var r in results)
+            await _saveGate.WaitAsync(ct);
+            try
             {
-                if (r.IsFailed)
+                foreach (var r in results)
                 {
-                    failed++;
-                    continue;
-                }
-
-                // New rows are added to the shared dictionary so a later lookup for the same
-                // participant updates the same entity instead of adding a second one.
-                if (!existingByParticipantId.TryGetValue(r.ParticipantId, out var pa))
-                {
-                    pa = new ParticipantAudio
+                    if (r.IsFailed)
                     {
-                        Id = Guid.NewGuid(),
-                        ParticipantId = r.ParticipantId,
-                        Kind = ParticipantAudioKind.OriginalTranscode,
-                        IsActive = true,
-                        CreatedAtUtc = DateTime.UtcNow
-                    };
-                    _db.Add(pa);
+                        failed++;
+                        continue;
+                    }
 
-                    // sonrakı batch-larda exist tapmaq üçün dictionary-ə əlavə
-                    existingByParticipantId[r.ParticipantId] = pa;
+                    // New rows are added to the shared dictionary so a later lookup for the same
+                    // participant updates the same entity instead of adding a second one.
+                    if (!existingByParticipantId.TryGetValue(r.ParticipantId, out var pa))
+                    {
+                        pa = new ParticipantAudio
+                        {
+                            Id = Guid.NewGuid(),
+                            ParticipantId = r.ParticipantId,
+                            Kind = ParticipantAudioKind.OriginalTranscode,
+                            IsActive = true,
+                            CreatedAtUtc = DateTime.UtcNow
+                        };
+                        _db.Add(pa);
+
+                        // sonrakı batch-larda exist tapmaq üçün dictionary-ə əlavə
+                        existingByParticipantId[r.ParticipantId] = pa;
+                    }
+
+                    pa.FileName = r.FileName;
+                    pa.RelativePath = r.RelativePath;
+                    pa.FileSizeBytes = r.FileSizeBytes;
+                    pa.PeaksBlob = r.PeaksBlob;
+                    // The stored sample count is always DefaultSamples, which the skip check relies
+                    // on.
+                    pa.PeaksSamples = DefaultSamples;
+                    pa.DurationSec = r.DurationSec;
+                    pa.PeaksUpdatedAtUtc = DateTime.UtcNow;
+
+                    updated++;
                 }
 
-                pa.FileName = r.FileName;
-                pa.RelativePath = r.RelativePath;
-                pa.FileSizeBytes = r.FileSizeBytes;
-                pa.PeaksBlob = r.PeaksBlob;
-                // The stored sample count is always DefaultSamples, which the skip check relies
-                // on.
-                pa.PeaksSamples = DefaultSamples;
-                pa.DurationSec = r.DurationSec;
-                pa.PeaksUpdatedAtUtc = DateTime.UtcNow;
-
-                updated++;
+                // One save per batch, so a failure or cancellation in a later batch leaves earlier
+                // batches already stored.
+                await _db.SaveChangesAsync(ct);
             }
-
-            // One save per batch, so a failure or cancellation in a later batch leaves earlier
-            // batches already stored.
-            await _db.SaveChangesAsync(ct);
+            finally
+            {
+                _saveGate.Release();
+            }
 
             return (updated, failed);
         }
