@@ -5,7 +5,9 @@ using System.Xml.Serialization;
 using LORVENIA.Common.Dto;
 using LORVENIA.Common.XmlModels.Expertise;
 using LORVENIA.Dal.Enums;
+using LORVENIA.Dal.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace LORVENIA.Tests;
 
@@ -98,6 +100,15 @@ public class ExpertiseTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Conflict, overwritten.StatusCode);
         Assert.Equal(first.Id, (await ParticipantAsync(xml.Exam.Participants[0].GlobalId)).Id);
         Assert.True(File.Exists(Path.Combine(app.Paths.GetExpertisePackageFolder(xml.Id), $"{xml.Exam.Participants[0].GlobalId}.ogg")));
+    }
+
+    [Fact]
+    public async Task PackageIdByExamInfo_IsNullWhenNoExamMatches()
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IExpertisePackageRepository>();
+
+        Assert.Null(await repository.GetPackageIdByExamInfoAsync(Guid.NewGuid(), 1, "205", CancellationToken.None));
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class ExpertisePackageRepository : IExpertisePackageRepository
                 e.ExternalId == examExternalId &&
                 e.Ppe == ppe &&
                 e.ExpertisePackage.Expert.ExternalId == expertId)
-            .Select(e => e.ExpertisePackageId)
+            .Select(e => (Guid?)e.ExpertisePackageId)
             .FirstOrDefaultAsync(cancellationToken);
     }
     
