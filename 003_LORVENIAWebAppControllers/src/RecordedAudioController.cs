@@ -17,7 +17,7 @@ public class RecordedAudioController : ControllerBase
     private readonly IMediator _mediator;
     public RecordedAudioController(IMediator mediator) => _mediator = mediator;
 
-    [HttpPost("api/recorded-audio/exams/{examId:guid}/participant-list-recordings")]
+    [HttpPost("/api/recorded-audio/exams/{examId:guid}/participant-list-recordings")]
     public async Task<ActionResult<ParticipantListRecordingsResult>> GetParticipantListRecordings(
         [FromRoute] Guid examId,
         [FromBody] IReadOnlyList<Guid> participantIds,
@@ -34,7 +34,7 @@ public class RecordedAudioController : ControllerBase
         public long EndOffsetMs { get; init; }
     }
 
-    [HttpPost("api/recorded-audio/exams/{examId:guid}/devices/{deviceInfoId:guid}/audio-range")]
+    [HttpPost("/api/recorded-audio/exams/{examId:guid}/devices/{deviceInfoId:guid}/audio-range")]
     public async Task<IActionResult> GetDeviceAudioRange(
         [FromRoute] Guid examId,
         [FromRoute] Guid deviceInfoId,
@@ -53,7 +53,7 @@ public class RecordedAudioController : ControllerBase
         return File(file.Content, file.ContentType, file.FileName);
     }
 
-    [HttpPost("api/recorded-audio/exams/{examId:guid}/export-streaming-slices")]
+    [HttpPost("/api/recorded-audio/exams/{examId:guid}/export-streaming-slices")]
     public async Task<ActionResult<ExportStreamingSlicesResult>> ExportStreamingSlices(
         [FromRoute] Guid examId,
         [FromBody] ExportStreamingSlicesRequest body,

@@ -110,7 +110,7 @@ public class RecordingTests(AppFixture app)
         var (first, second) = (exam.Participants.First(), exam.Participants.Last());
 
         var response = await _client.PostAsJsonAsync(
-            $"api/stream-recording/api/recorded-audio/exams/{exam.Id}/participant-list-recordings", new[] { first.Id, second.Id });
+            $"api/recorded-audio/exams/{exam.Id}/participant-list-recordings", new[] { first.Id, second.Id });
 
         var result = await response.Content.ReadFromJsonAsync<JsonElement>();
         var listedDevice = Assert.Single(result.GetProperty("devices").EnumerateArray());
@@ -128,7 +128,7 @@ public class RecordingTests(AppFixture app)
     public async Task AudioRange_IsCutAtTheRequestedOffsets()
     {
         var (exam, device) = await AddRecordedExamAsync();
-        var url = $"api/stream-recording/api/recorded-audio/exams/{exam.Id}/devices/{device.Id}/audio-range";
+        var url = $"api/recorded-audio/exams/{exam.Id}/devices/{device.Id}/audio-range";
 
         var tone = await _client.PostAsJsonAsync(url, new { startOffsetMs = 1100, endOffsetMs = 1900 });
         var silence = await _client.PostAsJsonAsync(url, new { startOffsetMs = 2100, endOffsetMs = 2900 });
@@ -142,7 +142,7 @@ public class RecordingTests(AppFixture app)
     public async Task AudioRange_RejectsBadRangesAndForeignDevices()
     {
         var (exam, device) = await AddRecordedExamAsync();
-        var url = $"api/stream-recording/api/recorded-audio/exams/{exam.Id}/devices/{{0}}/audio-range";
+        var url = $"api/recorded-audio/exams/{exam.Id}/devices/{{0}}/audio-range";
 
         var reversed = await _client.PostAsJsonAsync(string.Format(url, device.Id), new { startOffsetMs = 2000, endOffsetMs = 1000 });
         var pastTheEnd = await _client.PostAsJsonAsync(string.Format(url, device.Id), new { startOffsetMs = 3000, endOffsetMs = 3500 });
@@ -161,7 +161,7 @@ public class RecordingTests(AppFixture app)
         var folder = Path.Combine(app.DataRoot, "slices-" + Guid.NewGuid().ToString("N"));
         var badDevice = Guid.NewGuid();
 
-        var response = await _client.PostAsJsonAsync($"api/stream-recording/api/recorded-audio/exams/{exam.Id}/export-streaming-slices", new
+        var response = await _client.PostAsJsonAsync($"api/recorded-audio/exams/{exam.Id}/export-streaming-slices", new
         {
             basePath = folder,
             items = new[]
@@ -196,7 +196,7 @@ public class RecordingTests(AppFixture app)
         Assert.False(File.Exists(Path.ChangeExtension(ogg, ".pcm")));
         Assert.True(await app.DbAsync(db => db.Exams.Where(e => e.Id == exam.Id).Select(e => e.IsStreamRecordingConverted).SingleAsync()));
 
-        var range = await _client.PostAsJsonAsync($"api/stream-recording/api/recorded-audio/exams/{exam.Id}/devices/{device.Id}/audio-range",
+        var range = await _client.PostAsJsonAsync($"api/recorded-audio/exams/{exam.Id}/devices/{device.Id}/audio-range",
             new { startOffsetMs = 1100, endOffsetMs = 1900 });
         Assert.InRange(PeakOf(await range.Content.ReadAsByteArrayAsync()), 10000, 32767);
     }
