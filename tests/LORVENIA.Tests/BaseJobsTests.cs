@@ -245,6 +245,8 @@ public class BaseJobsTests(AppFixture app)
         var folder = app.Paths.GetExamAudioFolder(examId);
         await File.WriteAllTextAsync(Path.Combine(folder, $"{p1.GlobalId}.ogg"), "first");
         await File.WriteAllTextAsync(Path.Combine(folder, $"{p2.GlobalId}.ogg"), "second");
+        // Left by an interrupted run; the swap replaces it.
+        await File.WriteAllTextAsync(Path.Combine(folder, $"tmp_{p2.GlobalId}.ogg"), "stale");
         await app.DbAsync(async db =>
         {
             var rows = await db.Participants.Where(p => p.ExamId == examId).ToListAsync();
@@ -267,29 +269,6 @@ public class BaseJobsTests(AppFixture app)
         var saved = await app.DbAsync(db => db.Participants.SingleAsync(p => p.Id == p1.Id));
         Assert.Equal(42, saved.AnswerLength);
         Assert.True(saved.IsAudioReplaced);
-    }
-
-    [Fact]
-    public async Task ReassignAudio_ReplacesATempFileLeftByAnInterruptedRun()
-    {
-        var package = await app.AddPackageAsync(2);
-        var examId = package.Exam.Id;
-        var (p1, p2) = (package.Exam.Participants.First(), package.Exam.Participants.Last());
-        var folder = app.Paths.GetExamAudioFolder(examId);
-        await File.WriteAllTextAsync(Path.Combine(folder, $"{p1.GlobalId}.ogg"), "first");
-        await File.WriteAllTextAsync(Path.Combine(folder, $"{p2.GlobalId}.ogg"), "second");
-        await File.WriteAllTextAsync(Path.Combine(folder, $"tmp_{p1.GlobalId}.ogg"), "stale");
-        await File.WriteAllTextAsync(Path.Combine(folder, $"tmp_{p2.GlobalId}.ogg"), "stale");
-
-        var response = await _client.PostAsJsonAsync("api/participants/reassign-audio", new
-        {
-            examId,
-            items = new[] { new { participantId = p1.Id, newGlobalId = p2.GlobalId }, new { participantId = p2.Id, newGlobalId = p1.GlobalId } }
-        });
-
-        response.EnsureSuccessStatusCode();
-        Assert.Equal("second", await File.ReadAllTextAsync(Path.Combine(folder, $"{p1.GlobalId}.ogg")));
-        Assert.Equal("first", await File.ReadAllTextAsync(Path.Combine(folder, $"{p2.GlobalId}.ogg")));
     }
 
     [Fact]

@@ -28,10 +28,12 @@ namespace LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent
                 throw ErrorExtensions.Throw<NotFoundException>(ErrorRegistry.Common.User.NotFound);
             }
 
-            // The current password is checked against this user's own hash; the stored hash is the
-            // admin account's.
-            var currentHash = (user.Username == AuthConstants.DefaultUsername ? _passwordService.GetStoredHash() : null) ?? user.PasswordHash;
-            if (!BCrypt.Net.BCrypt.Verify(request.CurrentPassword, currentHash))
+            // The current password is checked against this user's own hash; the admin account's is
+            // the one that ValidatePassword checks.
+            var currentPasswordValid = user.Username == AuthConstants.DefaultUsername
+                ? await _passwordService.ValidatePassword(request.CurrentPassword, cancellationToken)
+                : BCrypt.Net.BCrypt.Verify(request.CurrentPassword, user.PasswordHash);
+            if (!currentPasswordValid)
             {
                 throw ErrorExtensions.Throw<ForbiddenException>(ErrorRegistry.Common.System.ValidationError, "Неверный текущий пароль");
             }
