@@ -11,9 +11,9 @@ namespace LORVENIA.Dal.Repositories.Implementations;
 public class UserRepository : IUserRepository
 {
     private Is9DbContext _dbContext;
-    public UserRepository(Is9DbContext _context) 
+    public UserRepository(Is9DbContext context) 
     { 
-        _dbContext = _context;
+        _dbContext = context;
     }
     
     /// <summary>
