@@ -2,7 +2,7 @@ using LORVENIA.Bll.Features.Auth.GetCurrentUser;
 using LORVENIA.Common.Dal.Entities;
 using LORVENIA.Common.Exceptions;
 using LORVENIA.Common.Features.Auth.ChangePassword;
-using LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent;
+using LORVENIA.Common.Features.Auth.ChangePasswordWithCurrent;
 using LORVENIA.Common.Features.Auth.Login.Models;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;

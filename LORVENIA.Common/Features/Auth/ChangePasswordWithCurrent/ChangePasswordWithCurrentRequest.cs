@@ -1,7 +1,7 @@
 using MediatR;
 using LORVENIA.Common.Features.Auth.Models;
 
-namespace LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent
+namespace LORVENIA.Common.Features.Auth.ChangePasswordWithCurrent
 {
     public class ChangePasswordWithCurrentRequest : IRequest<GenericCommandResult>
     {

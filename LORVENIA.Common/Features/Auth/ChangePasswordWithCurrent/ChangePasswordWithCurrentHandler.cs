@@ -7,7 +7,7 @@ using LORVENIA.Common.Repositories.Interfaces;
 using LORVENIA.Common.Services.Password;
 using MediatR;
 
-namespace LORVENIA.Common.Features.Auth.ChangePasswordwithCurrent
+namespace LORVENIA.Common.Features.Auth.ChangePasswordWithCurrent
 {
     public class ChangePasswordWithCurrentHandler : IRequestHandler<ChangePasswordWithCurrentRequest, GenericCommandResult>
     {
