@@ -120,7 +120,7 @@ namespace LORVENIA.Common.ErrorHandling.StationsError
                 /// The key spelling differs from the member name. The key is what reaches clients,
                 /// so renaming the member does not change it.
                 /// </summary>
-                public static readonly ErrorDescriptor ConvertStoped =
+                public static readonly ErrorDescriptor ConvertStopped =
                     new("CMN:AUDIO:CONVERT_STORED",
                     ErrorCodeBuilder.Build(Module, Domain, 4),
                     "Конвертация PCM в OGG остановлена");

@@ -84,7 +84,7 @@ namespace LORVENIA.Common.Services.Recording.AudioConverter
 
                     // The raw data is read as 44100 Hz mono 16-bit little-endian; if the
                     // recordings use any other layout, the audio comes out wrong with no error.
-                    await ConvertPcmToOggAsync(pcm, ogg, sampleRate: 44100, channels: 1, ct);
+                    await ConvertPcmToOggAsync(pcm, ogg, sampleRate: AudioConstants.SampleRate, channels: AudioConstants.Channels, ct);
 
                     // The PCM is deleted only when a non-empty OGG exists, so a failed conversion
                     // leaves the source to be retried.
@@ -116,7 +116,7 @@ namespace LORVENIA.Common.Services.Recording.AudioConverter
 
                     // Cancellation stops the whole batch, while any other per-file error is logged
                     // and the loop moves on to the next file.
-                    throw ErrorExtensions.Throw<ConflictException>(ErrorRegistry.Common.Audio.ConvertStoped);
+                    throw ErrorExtensions.Throw<ConflictException>(ErrorRegistry.Common.Audio.ConvertStopped);
                 }
                 catch (Exception ex)
                 {
