@@ -49,7 +49,7 @@ public sealed class AudioPeaksComputer(IToolLocator toolLocator, IProcessRunner 
             var peak = 0;
             for (var s = from; s < to && s < total; s++)
                 peak = Math.Max(peak, Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(data.Slice(s * 2, 2))));
-            BinaryPrimitives.WriteUInt16LittleEndian(blob.AsSpan(i * 2, 2), (ushort)Math.Min(65535, peak * 2));
+            BinaryPrimitives.WriteUInt16LittleEndian(blob.AsSpan(i * 2, 2), (ushort)Math.Min(ushort.MaxValue, peak * 2));
         }
 
         return new AudioPeaksComputeResult(blob, samples, duration, new FileInfo(fullPath).Length);

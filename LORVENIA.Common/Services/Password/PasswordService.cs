@@ -58,8 +58,7 @@ public class PasswordService : IPasswordService
     {
             // Always the "admin" account. If that user is missing, every password fails, even when
             // a file hash exists.
-            const string username = "admin";
-            var user = await _userRepository.GetByUsernameAsync(username, cancellationToken);
+            var user = await _userRepository.GetByUsernameAsync(AuthConstants.DefaultUsername, cancellationToken);
             if (user is null) return false;
 
             var storedHash = GetStoredHash();

@@ -22,10 +22,9 @@ public sealed class DefaultPathService : IPathService
 
     private string AppRoot()
     {
-        // Despite the variable name, this is the roaming ApplicationData folder, e.g.
-        // %APPDATA%\lorvenia.app\Application on Windows.
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var path = Path.Combine(local, _opt.ApplicationName, "Application");
+        // The roaming ApplicationData folder, e.g. %APPDATA%\lorvenia.app\Application on Windows.
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var path = Path.Combine(appData, _opt.ApplicationName, "Application");
         Directory.CreateDirectory(path);
         return path;
     }

@@ -11,8 +11,8 @@ public static class PathHelpers
     /// </summary>
     public static string GetAppRoot(string applicationName)
     {
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var path = Path.Combine(local, applicationName, "Application");
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var path = Path.Combine(appData, applicationName, "Application");
         Directory.CreateDirectory(path);
         return path;
     }
