@@ -28,7 +28,7 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
         _logger = logger;
     }
 
-    public (Process ffmpeg, Task reader) Start(
+    public (Process process, Task reader) Start(
         string inputFormat,
         CaptureDevice device,
         int sampleRate,
@@ -67,7 +67,7 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
             StationsError.ErrorRegistry.Common.Audio.OsNonSupported);
     }
 
-    private (Process ffmpeg, Task reader) StartWindows(CaptureDevice dev, int sr, int ch, string tag)
+    private (Process process, Task reader) StartWindows(CaptureDevice dev, int sr, int ch, string tag)
     {
         // Any char above 127 counts, so an accented device name takes the alternate-name attempt
         // first.
@@ -82,7 +82,7 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
         var post = "-af aformat=sample_fmts=s16:channel_layouts=mono,aresample=async=1 " +
                    $"-ac {ch} -ar {sr} -f s16le pipe:1";
 
-        (Process ffmpeg, Task reader) StartAttempt(string inputArg, string attemptKind)
+        (Process process, Task reader) StartAttempt(string inputArg, string attemptKind)
         {
             var args = $"-hide_banner -nostdin -loglevel info {inputArg} {post}";
             var attemptTag = $"{tag}/win/{attemptKind}";
@@ -100,13 +100,13 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
         if (HasNonAscii(dev.Id) && !string.IsNullOrEmpty(dev.DshowAltName))
         {
             var p2 = StartAttempt("-f dshow -rtbufsize 256M -i audio=" + Q(dev.DshowAltName!), "dshow-alt");
-            if (!ExitedEarly(p2.ffmpeg, "dshow-alt", dev.Id)) return p2;
-            TryDispose(p2.ffmpeg);
+            if (!ExitedEarly(p2.process, "dshow-alt", dev.Id)) return p2;
+            TryDispose(p2.process);
         }
 
         var p1 = StartAttempt("-f mediafoundation -i audio=" + Q(dev.Id), "mediafoundation");
-        if (!ExitedEarly(p1.ffmpeg, "mediafoundation", dev.Id)) return p1;
-        TryDispose(p1.ffmpeg);
+        if (!ExitedEarly(p1.process, "mediafoundation", dev.Id)) return p1;
+        TryDispose(p1.process);
 
         // Last resort is returned without the early-exit check, so a failing dshow start reaches
         // the caller as a process that has already exited.
@@ -114,7 +114,7 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
         return p3;
     }
 
-    private (Process ffmpeg, Task reader) StartPulse(CaptureDevice dev, int sr, int ch, string tag)
+    private (Process process, Task reader) StartPulse(CaptureDevice dev, int sr, int ch, string tag)
     {
         static string Q(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
 
@@ -128,8 +128,8 @@ public sealed class AudioCapturePipelineStarter : IAudioCapturePipelineStarter
             _logger.LogInformation("Starting Pulse capture via parec. {Exe} {Args}", parec, args);
 
             var p = _processRunner.StartTool(parec, args, t);
-            if (!ExitedEarly(p.ffmpeg, "parec", dev.Id)) return p;
-            TryDispose(p.ffmpeg);
+            if (!ExitedEarly(p.process, "parec", dev.Id)) return p;
+            TryDispose(p.process);
         }
 
         // Fallback: ffmpeg pulse

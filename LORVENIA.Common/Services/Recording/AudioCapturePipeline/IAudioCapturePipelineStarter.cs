@@ -7,7 +7,7 @@ namespace LORVENIA.Common.Services.Recording.AudioCapturePipeline;
 /// </summary>
 public interface IAudioCapturePipelineStarter
 {
-    (System.Diagnostics.Process ffmpeg, Task reader) Start(
+    (System.Diagnostics.Process process, Task reader) Start(
         string inputFormat,
         CaptureDevice device,
         int sampleRate,

@@ -7,7 +7,7 @@ public interface IProcessRunner
     /// <summary>
     /// Запускает процесс и возвращает (process, waitTaskReaderFor stdout/stderr).
     /// </summary>
-    (Process ffmpeg, Task reader) StartTool(string exe, string args, string tag);
+    (Process process, Task reader) StartTool(string exe, string args, string tag);
 
     /// <summary>
     /// Синхронный запуск процесса с ожиданием и захватом вывода.
