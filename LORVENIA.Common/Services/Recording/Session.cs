@@ -14,9 +14,9 @@ public sealed class DeviceEntry(CaptureDevice device, string pcmPath, string ogg
     public Task CopyTask { get; } = copyTask;
 }
 
-public class Session(Guid id, List<DeviceEntry> entries)
+public class Session(Guid examId, List<DeviceEntry> entries)
 {
-    public Guid ExamId { get; } = id;
+    public Guid ExamId { get; } = examId;
     public List<DeviceEntry> Entries { get; } = entries;
     public Stopwatch Timer { get; } = new Stopwatch();
 }

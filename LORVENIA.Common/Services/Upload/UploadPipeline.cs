@@ -147,12 +147,11 @@ public sealed class UploadInputResolver : IUploadInputResolver
 
                         if (!duplicateGuard.Add(path)) continue;
 
-                        string local = path;
                         results.Add(new ResolvedFile
                         {
-                            FileName = Path.GetFileName(local),
-                            FullName = local,
-                            OpenRead = () => File.OpenRead(local)
+                            FileName = Path.GetFileName(path),
+                            FullName = path,
+                            OpenRead = () => File.OpenRead(path)
                         });
                     }
                     continue;
@@ -164,12 +163,11 @@ public sealed class UploadInputResolver : IUploadInputResolver
                     if (!PassExt(raw, allowed)) continue;
                     if (!duplicateGuard.Add(raw)) continue;
 
-                    string local = raw;
                     results.Add(new ResolvedFile
                     {
-                        FileName = Path.GetFileName(local),
-                        FullName = local,
-                        OpenRead = () => File.OpenRead(local)
+                        FileName = Path.GetFileName(raw),
+                        FullName = raw,
+                        OpenRead = () => File.OpenRead(raw)
                     });
                 }
 

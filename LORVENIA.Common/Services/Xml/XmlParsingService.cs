@@ -50,9 +50,9 @@ public static class XmlParsingService
         }
     }
 
-    private static ParticipantBase? GetParticipant(List<XElement> p, string number)
+    private static ParticipantBase? GetParticipant(List<XElement> blocks, string number)
     {
-        string? FindBlockValue(string key) => p.FirstOrDefault(e => e.Attribute(ParticipantAttributeName)?.Value == key + number)?.Value;
+        string? FindBlockValue(string key) => blocks.FirstOrDefault(e => e.Attribute(ParticipantAttributeName)?.Value == key + number)?.Value;
 
         var dbCode = FindBlockValue(DbCodePrefix);
         var localId = FindBlockValue("Локальный_ID");
