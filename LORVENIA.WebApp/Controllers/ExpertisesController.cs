@@ -153,7 +153,7 @@ namespace LORVENIA.WebApp.Controllers
             var samples = audio.PeaksSamples.Value;
 
             if (audio.PeaksBlob.Length != samples * 2)
-                return StatusCode(500, "Invalid peaks blob length.");
+                return StatusCode(StatusCodes.Status500InternalServerError, "Invalid peaks blob length.");
 
             // Преобразуем bytes -> float[] (0..1) без unsafe
             var result = new float[samples];

@@ -30,17 +30,15 @@ public class ParticipantsController : ControllerBase
     [HttpGet("{id}/participants")]
     public async Task<IActionResult> GetParticipants(Guid id)
     {
-        var from = await _mediator.Send(new GetParticipantsByExamIdQuery(id));
-        var en = from;
-        return Ok(en);
+        var result = await _mediator.Send(new GetParticipantsByExamIdQuery(id));
+        return Ok(result);
     }
 
     [HttpGet("{participantId:guid}/marks")]
     public async Task<ActionResult<GetParticipantMarksResult>> GetMarks(Guid participantId, CancellationToken ct)
     {
-        var from = await _mediator.Send(new GetParticipantMarksQuery(participantId), ct);
-        var en = from;
-        return Ok(en);
+        var result = await _mediator.Send(new GetParticipantMarksQuery(participantId), ct);
+        return Ok(result);
     }
 
     
@@ -92,9 +90,8 @@ public class ParticipantsController : ControllerBase
             return Ok(Array.Empty<ParticipantAudioInfoDto>());
         }
 
-        var from = await _mediator.Send(query, ct);
-        var en = from;
-        return Ok(en);
+        var result = await _mediator.Send(query, ct);
+        return Ok(result);
     }
 
     [HttpPatch]
@@ -109,9 +106,8 @@ public class ParticipantsController : ControllerBase
             return BadRequest("Список изменений пуст.");
         }
 
-        var from = await _mediator.Send(command, ct);
-        var en = from;
-        return Ok(en);
+        var result = await _mediator.Send(command, ct);
+        return Ok(result);
     }
 
     [HttpPost("reassign-audio")]
@@ -119,9 +115,8 @@ public class ParticipantsController : ControllerBase
     [FromBody] ReassignTwoParticipantsAudioCommand command,
     CancellationToken ct)
     {
-        var from = await _mediator.Send(command, ct);
-        var en = from;
-        return Ok(en);
+        var result = await _mediator.Send(command, ct);
+        return Ok(result);
     }
 
     /// <summary>

@@ -14,11 +14,11 @@ public class TechPreparationController : ControllerBase
     private readonly IPathService _pathService;
     private readonly StreamRecordingService _recordingService;
 
-    public TechPreparationController(IMediator mediator, IPathService pathService, StreamRecordingService _rec)
+    public TechPreparationController(IMediator mediator, IPathService pathService, StreamRecordingService recordingService)
     {
         this._mediator = mediator;
         this._pathService = pathService;
-        this._recordingService = _rec;
+        this._recordingService = recordingService;
     }
 
     [HttpPost]
@@ -42,7 +42,7 @@ public class TechPreparationController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { success = false, message = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { success = false, message = ex.Message });
         }
     }
 
@@ -57,7 +57,7 @@ public class TechPreparationController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { success = false, message = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { success = false, message = ex.Message });
         }
     }
 }
