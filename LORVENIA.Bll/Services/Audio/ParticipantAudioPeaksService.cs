@@ -376,7 +376,7 @@ namespace LORVENIA.Bll.Services.Audio
         /// <summary>
         /// This method goes straight to the computer and saves nothing.
         /// </summary>
-        public PeaksComputeResult ComputePeaksForFile(string fullPath, int samples = 2000)
+        public PeaksComputeResult ComputePeaksForFile(string fullPath, int samples = DefaultSamples)
         {
             var r = _peaksComputer.Compute(fullPath, samples);
             return new PeaksComputeResult(r.PeaksBlob, r.PeaksSamples, r.DurationSec, r.FileSizeBytes);

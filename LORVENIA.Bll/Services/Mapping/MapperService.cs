@@ -15,7 +15,7 @@ public static class MapperService
     public static ExpertisePackage MapToDbModel(ExpertisePackageXml xml, List<Criteria> criterias)
     {
         var examXml = xml.Exam;
-        var expert = new ExpertisePackage
+        var package = new ExpertisePackage
         {
             Id = xml.Id,
             IssueDate = xml.IssueDate,
@@ -31,7 +31,7 @@ public static class MapperService
 
         // ExpertisePackageId reuses xml.Id, the same value as the package Id, which ties the exam
         // to this package.
-        expert.Exam = new Exam
+        package.Exam = new Exam
         {
             ExternalId = examXml.Id,
             Region = examXml.Region,
@@ -72,6 +72,6 @@ public static class MapperService
             Variants = [.. examXml.Variants.Select(v => new ExamVariant { Value = v })]
         };
 
-        return expert;
+        return package;
     }
 }

@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using BCrypt.Net;
+using LORVENIA.Bll.Constants;
 using LORVENIA.Common.Dal.Entities;
 using LORVENIA.Common.Repositories.Interfaces;
 using LORVENIA.Dal;
@@ -40,14 +41,14 @@ public class SeedingService : ISeedingService
 
         var user = new User
         {
-            Username = "admin",
-            PasswordHash = BCrypt.Net.BCrypt.HashPassword("123456"),
+            Username = AuthConstants.DefaultUsername,
+            PasswordHash = BCrypt.Net.BCrypt.HashPassword(AuthConstants.DefaultPassword),
         };
 
         await _userRepository.AddAsync(user, cancellationToken);
         await _userRepository.SaveChangesAsync(cancellationToken);
 
-        System.Console.WriteLine("[LORVENIA] Seeded default user: {0}", "admin");
+        System.Console.WriteLine("[LORVENIA] Seeded default user: {0}", AuthConstants.DefaultUsername);
     }
 
     public async Task SeedCriteriasAsync(CancellationToken cancellationToken)
