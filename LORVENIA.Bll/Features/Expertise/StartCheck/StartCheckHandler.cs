@@ -10,7 +10,7 @@ namespace LORVENIA.Bll.Features.Expertise.StartCheck;
 
 public class StartCheckHandler: IRequestHandler<StartCheckRequest>
 {
-    private LORVENIA.Dal.Is9DbContext _context;
+    private Is9DbContext _context;
     private ILogger<StartCheckHandler> _logger;
 
     public StartCheckHandler(Is9DbContext context, ILogger<StartCheckHandler> logger)

@@ -20,7 +20,7 @@ public sealed class GetParticipantMarksHandler : IRequestHandler<GetParticipantM
         // The projection runs in the database. Missing name parts become empty strings, a
         // participant without a variant yields a null VariantValue, and each mark carries its
         // criterion's id and name.
-        var p = await _db.Participants
+        var participant = await _db.Participants
                       .AsNoTracking()
                       .Where(p => p.Id == request.ParticipantId)
                       .Select(p => new
@@ -34,19 +34,19 @@ public sealed class GetParticipantMarksHandler : IRequestHandler<GetParticipantM
                           {
                               m.Criteria.Id,
                               m.Criteria.Name,
-                              Value = (int?)m.Value
+                              m.Value
                           }).ToList()
                       })
                       .FirstOrDefaultAsync(ct)
                 ?? throw ErrorRegistry.Expertise.Participant.NotFound.Throw<NotFoundException>();
 
-        var fullName = StringExtensions.BuildFio(p?.LastName, p?.FirstName, p?.MiddleName);
+        var fullName = StringExtensions.BuildFio(participant.LastName, participant.FirstName, participant.MiddleName);
 
         // Marks are sorted by criterion id after loading. A mark without a value is reported as 0.
-        var marks = p.Marks
+        var marks = participant.Marks
                      .OrderBy(m => m.Id)
                      .Select(m => new ParticipantMarkItem(m.Name, m.Value ?? 0))
                      .ToList();
-        return new GetParticipantMarksResult(p.Id, fullName, p.VariantValue, marks);
+        return new GetParticipantMarksResult(participant.Id, fullName, participant.VariantValue, marks);
     }
 }

@@ -36,7 +36,7 @@ public sealed class GetParticipantsAudioInfoHandler : IRequestHandler<GetPartici
                         GlobalId = p.GlobalId,
                         FullName = StringExtensions.BuildFio(p.LastName, p.FirstName, p.MiddleName),
                         Class = p.Class ?? string.Empty,
-                        Auditory = p.Auditory.ToString() ?? string.Empty,
+                        Auditory = p.Auditory ?? string.Empty,
 
                         StartedAt = p.AnswerStartedAt,
                         FinishedAt = p.AnswerFinishedAt,

@@ -10,10 +10,10 @@ namespace LORVENIA.Bll.Features.Participants.GetParticipantsByExamId;
 /// </summary>
 public class GetParticipantsByExamIdHandler : IRequestHandler<GetParticipantsByExamIdQuery, List<ParticipantDto>>
 {
-    private LORVENIA.Dal.Is9DbContext _db;
+    private Is9DbContext _db;
 
 
-    public GetParticipantsByExamIdHandler(LORVENIA.Dal.Is9DbContext db)
+    public GetParticipantsByExamIdHandler(Is9DbContext db)
     {
             _db = db;
     }
@@ -36,7 +36,7 @@ public class GetParticipantsByExamIdHandler : IRequestHandler<GetParticipantsByE
                                                    MiddleName = p.MiddleName,
                                                    Class = p.Class,
                                                    IsOvz = p.IsOvz,
-                                                   AuditoriumNumber = p.Auditory.ToString(),
+                                                   AuditoriumNumber = p.Auditory,
                                                    HasAudio = p.HasAudio,
                                                    Status = (int?)p.Status,
                                                    IsAudioReplaced = p.IsAudioReplaced

@@ -51,7 +51,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
             var found = participants.Select(p => p.Id).ToHashSet();
             var notFound = ids.Where(id => !found.Contains(id)).ToArray();
             _logger.LogWarning("Не найдены участники: {participants}.", string.Join(", ", notFound));
-            throw StationsError.ErrorRegistry.Management.Participant.ParticipantsNotFound.Throw<NotFoundException>(string.Join(", ", notFound) ?? "");
+            throw StationsError.ErrorRegistry.Management.Participant.ParticipantsNotFound.Throw<NotFoundException>(string.Join(", ", notFound));
         }
 
         var pById = participants.ToDictionary(p => p.Id);
@@ -81,7 +81,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
         {
             var stateOnly = participants
                 .Select(p => new ParticipantHasAudioState(
-                    p.Id, p.GlobalId, p.HasAudio, p.IsAudioReplaced, p.Auditory?.ToString()))
+                    p.Id, p.GlobalId, p.HasAudio, p.IsAudioReplaced, p.Auditory))
                 .ToList();
 
             return new ReassignTwoParticipantsAudioResult(
@@ -149,7 +149,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
 
             // The source participant had no file. The target ends with no audio, and its id is
             // reported in MissingSources.
-            if (!File.Exists(Path.Combine(folder, $"tmp_{newGlobal}.ogg")))
+            if (!File.Exists(sourceTmp))
             {
                 missingSources.Add(target.Id);
 
@@ -214,7 +214,7 @@ public sealed class ReassignTwoParticipantsAudioHandler(
 
         var postStates = participants
             .Select(p => new ParticipantHasAudioState(
-                p.Id, p.GlobalId, p.HasAudio, p.IsAudioReplaced, p.Auditory?.ToString()))
+                p.Id, p.GlobalId, p.HasAudio, p.IsAudioReplaced, p.Auditory))
             .ToList();
 
         return new ReassignTwoParticipantsAudioResult(

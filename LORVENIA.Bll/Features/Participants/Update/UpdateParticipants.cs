@@ -1,7 +1,10 @@
+using LORVENIA.Common.ErrorHandling;
 using LORVENIA.Common.ErrorHandling.StationsError;
 using LORVENIA.Common.Exceptions;
 using MediatR;
 using LORVENIA.Dal;
+using LORVENIA.Dal.Enums;
+using LORVENIA.Dal.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Linq;
@@ -14,26 +17,26 @@ namespace LORVENIA.Bll.Features.Participants.Update
     public sealed class UpdateParticipantsPatchHandler
         : IRequestHandler<UpdateParticipantsPatchCommand, UpdateParticipantsPatchResult>
     {
-        private LORVENIA.Dal.Is9DbContext _db;
-        private Microsoft.Extensions.Logging.ILogger<UpdateParticipantsPatchHandler> _logger;
+        private Is9DbContext _db;
+        private ILogger<UpdateParticipantsPatchHandler> _logger;
 
         public UpdateParticipantsPatchHandler(
-            LORVENIA.Dal.Is9DbContext db,
-            Microsoft.Extensions.Logging.ILogger<UpdateParticipantsPatchHandler> logger)
+            Is9DbContext db,
+            ILogger<UpdateParticipantsPatchHandler> logger)
         {
             _db = db;
             _logger = logger;
         }
 
-        public async System.Threading.Tasks.Task<UpdateParticipantsPatchResult> Handle(
+        public async Task<UpdateParticipantsPatchResult> Handle(
             UpdateParticipantsPatchCommand request,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
         {
             // Null and empty lists are rejected the same way, before any database access.
             if (request.Items is null || request.Items.Count == 0)
             {
                 _logger.LogWarning("Список изменений пуст.");
-                throw LORVENIA.Common.ErrorHandling.ErrorExtensions.Throw<LORVENIA.Common.Exceptions.ValidationException>(
+                throw ErrorExtensions.Throw<ValidationException>(
                     ErrorRegistry.Common.System.ValidationError,
                     ["Список изменений пуст."]);
             }
@@ -51,18 +54,18 @@ namespace LORVENIA.Bll.Features.Participants.Update
 
             // Items are applied in list order, so when one participant appears twice the last item
             // wins. Ids with no matching row are skipped silently.
-            foreach (var kv in request.Items)
+            foreach (var item in request.Items)
             {
-                if(map.TryGetValue(kv.ParticipantId, out LORVENIA.Dal.Models.Participant? p))
+                if(map.TryGetValue(item.ParticipantId, out Participant? p))
                 {
                     // Every field is overwritten, including with null, so an omitted Auditory or
                     // Status clears the stored value.
-                    p.IsOvz = kv.IsOvz;
-                    p.Class = kv.Class;
-                    p.Auditory = kv.Auditory?.ToString();
+                    p.IsOvz = item.IsOvz;
+                    p.Class = item.Class;
+                    p.Auditory = item.Auditory?.ToString();
                     // The int is cast to the enum without a range check.
-                    p.Status = kv.Status.HasValue
-                        ? (LORVENIA.Dal.Enums.ParticipantStatus?)kv.Status.Value
+                    p.Status = item.Status.HasValue
+                        ? (ParticipantStatus?)item.Status.Value
                         : null;
                 }
             }

@@ -65,10 +65,10 @@ public sealed class GetParticipantListRecordingsHandler(Is9DbContext db)
                 }).ToList(),
             };
 
-        // Шаг 3: distinct StreamingRecordingId
+        // distinct StreamingRecordingId
         var streamingRecordingIds = rawSlices.Select(s => s.StreamingRecordingId).Distinct().ToList();
 
-        // Шаг 4: StreamingRecordings для этих записей — один запрос
+        // StreamingRecordings для этих записей — один запрос
         var recordings = await db.StreamingRecordings
             .AsNoTracking()
             .Where(r => r.ExamId == request.ExamId
@@ -114,7 +114,7 @@ public sealed class GetParticipantListRecordingsHandler(Is9DbContext db)
         .OrderBy(d => d.DeviceDisplayName ?? d.DeviceSystemName)
         .ToList();
 
-        // Шаг 5: группируем по ParticipantId
+        // группируем по ParticipantId
         var slicesByParticipant = rawSlices
             .GroupBy(s => s.ParticipantId)
             .ToDictionary(g => g.Key, g => g.ToList());

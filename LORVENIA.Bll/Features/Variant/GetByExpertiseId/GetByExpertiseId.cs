@@ -13,9 +13,9 @@ public class GetByExpertiseIdQueryHandler(IVariantRepository repository): IReque
 {
     public async Task<List<VariantDto>> Handle(GetByExpertiseIdQuery request, CancellationToken cancellationToken)
     {
-        var expertisePackage = await repository.GetByExpertiseId(request.Id, cancellationToken);
+        var variants = await repository.GetByExpertiseId(request.Id, cancellationToken);
 
-        return expertisePackage.Select(x => new VariantDto()
+        return variants.Select(x => new VariantDto()
         {
             Id = x.Id,
             Value = x.Value
